@@ -1,0 +1,10 @@
+namespace Downloader
+{
+    class Program
+    {
+        static int Main(string[] args)
+        {
+            return 0;
+        }
+    }
+}
