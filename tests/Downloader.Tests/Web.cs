@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using WebStandIn;
+using Xunit;
 
 namespace Downloader.Tests
 {
@@ -38,5 +39,13 @@ namespace Downloader.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllBytes(path, content);
         }
+    }
+
+    /// <summary>
+    /// Tests that change process-wide settings (ParserBase.Online, the configuration) run alone.
+    /// </summary>
+    [CollectionDefinition("Settings", DisableParallelization = true)]
+    public class SettingsCollection
+    {
     }
 }

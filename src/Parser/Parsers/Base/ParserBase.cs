@@ -117,7 +117,7 @@ namespace Parser.Parsers.Base
         {
             Uri uri;
             return Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
-                && uri.Host.Contains(".") && !url.Contains(" ");
+                && uri.Host.Contains(".");
         }
 
         public virtual bool IsPlaylist(string url)
