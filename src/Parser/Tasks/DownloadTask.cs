@@ -1762,7 +1762,9 @@ namespace Parser.Tasks
 
         private string GetAttachImageFullFilePath()
         {
-            return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\YouTubeTalmeZo\Images\" + Id.ToString() + ".jpg";
+            string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\YouTubeTalmeZo\Images\" + Id.ToString() + ".jpg";
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            return path;
         }
 
         void ConvertProgressOutputDataReceived(object sendingProcess, DataReceivedEventArgs outLine)
