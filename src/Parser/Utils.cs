@@ -192,6 +192,17 @@ namespace Parser
 
 		public static bool IsNewerVersion(string oldVersion, string newerVersion)
 		{
+			string[] older = oldVersion.Split('.');
+			string[] newer = newerVersion.Split('.');
+			for (int i = 0; i < Math.Max(older.Length, newer.Length); i++)
+			{
+				int a = i < older.Length ? ParseInt(older[i]) : 0;
+				int b = i < newer.Length ? ParseInt(newer[i]) : 0;
+				if (a != b)
+				{
+					return b > a;
+				}
+			}
 			return false;
 		}
 	}

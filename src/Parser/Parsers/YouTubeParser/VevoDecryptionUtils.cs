@@ -18,6 +18,11 @@ namespace Parser.Parsers.YouTubeParser
 
         internal static string GetPlayerUrl(string pageContent)
         {
+            Match match = Regex.Match(pageContent, @"""jsUrl"":""(?<url>[^""]+)""|<script[^>]*\ssrc=""(?<url>[^""]*/base\.js)""");
+            if (match.Success)
+            {
+                return new Uri(new Uri("https://www.youtube.com"), match.Groups["url"].Value.Replace("\\/", "/")).AbsoluteUri;
+            }
             return "https://www.youtube.com/s/player/0004de42/player_ias.vflset/en_US/base.js";
         }
 
