@@ -134,6 +134,7 @@ namespace Parser
 				this.parsers.Add(new TudouListplayParser(null));
 			}
 			this.parsers.Add(new RutubeParser(null));
+			this.parsers.Add(new RedTubeParser(null));
 			this.parsers.Add(new OKParser(null));
 			VKParser vkparser = new VKParser(vkAuthenticator, this);
 			this.parsers.Add(vkparser);

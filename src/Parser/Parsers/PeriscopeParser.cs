@@ -5,16 +5,11 @@ using Parser.Parsers.Base;
 
 namespace Parser.Parsers
 {
-    public class PeriscopeParser : ParserBase
+    public class PeriscopeParser : SiteParser
     {
         public PeriscopeParser(AuthenticatorBase authenticator)
-            : base(authenticator)
+            : base(authenticator, "Periscope", ParserId.Periscope, @"(periscope|pscp)\.tv/w/")
         {
-        }
-
-        public override bool IsUrlSupported(string Url)
-        {
-            return base.IsUrlSupported(Url) && (Url.Contains("periscope.tv/w/") || Url.Contains("pscp.tv/w/"));
         }
 
         /// <summary>
@@ -32,16 +27,6 @@ namespace Parser.Parsers
                 }
             }
             return new VideoLink(urls, new FormatInfo(format, 0, audioBitrate, false, false));
-        }
-
-        public override ParserId GetParserId()
-        {
-            return ParserId.Periscope;
-        }
-
-        public override string GetSource()
-        {
-            return "Periscope";
         }
     }
 }
