@@ -9,16 +9,7 @@ using Xunit;
 
 namespace Downloader.Tests
 {
-    /// <summary>
-    /// Tests that depend on ParserBase.Online, which one test changes, share this collection so that
-    /// they don't run at the same time.
-    /// </summary>
-    [CollectionDefinition("ParserBase.Online")]
-    public class OnlineCollection
-    {
-    }
-
-    [Collection("ParserBase.Online")]
+    [Collection("Settings")]
     public class ParserManagerTests
     {
         private static ParserManager NewManager()

@@ -15,7 +15,7 @@ namespace Downloader.Tests
     /// The YouTube parsers against small pages shaped like the site's. One class, so the tests
     /// that change the process-wide configuration never run beside the ones that read it.
     /// </summary>
-    [Collection("Configuration")]
+    [Collection("Settings")]
     public class YouTubeTests
     {
         private readonly YouTubeParser youTube = new YouTubeParser(new CookieAdder());
