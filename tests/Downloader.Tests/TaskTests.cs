@@ -197,6 +197,32 @@ namespace Downloader.Tests
             Assert.Equal(TaskRun.Bytes(500), file.Tag.Pictures.Single().Data.Data);
         }
 
+        [Fact]
+        public void FinishedAudioTaskIsExportedToTheItunesLibrary()
+        {
+            PutSoundCloudScriptsAndHls("89", new[] { TaskRun.Media("-f lavfi -i sine=d=1", "mp3") });
+            var run = new TaskRun();
+            var task = run.Start(new AudioTask(new SoundCloudParser(null), new TaskConfig(run.Dir, "mp3"), "https://soundcloud.com/artist/song89", run.Manager, null));
+            run.WaitForEnd();
+
+            new ItunesExporterThread(task).ExportToItunes();
+
+            Assert.Contains(task.ResultFilePath + "\tSong\tArtist", File.ReadAllLines("iTunes Library.txt"));
+        }
+
+        [Fact]
+        public void LocalFileIsCopiedAndConverted()
+        {
+            string local = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
+            File.WriteAllBytes(local, TaskRun.Media("-f lavfi -i sine=d=1", "wav"));
+            var run = new TaskRun();
+
+            run.Start(new AudioTask(run.Manager.GetParser(local), new TaskConfig(run.Dir, "mp3"), local, run.Manager, null));
+
+            Assert.Equal("Complete " + run.Dir + "/" + Path.GetFileNameWithoutExtension(local) + ".mp3", run.WaitForEnd());
+            Assert.True(File.Exists(local));
+        }
+
         private static void PutSoundCloudScriptsAndHls(string id, byte[][] segments)
         {
             Web.Put("https://a-v2.sndcdn.com/assets/app-2.js", "fetch(\"/x?client_id=Tok3n&y\")");

@@ -106,16 +106,17 @@ namespace Parser.Tasks
         }
 
         /// <summary>
-        /// Restores a saved task. One that had not finished parses its address again.
+        /// Restores a saved task. One that had not ended parses its address again.
         /// </summary>
         protected Task(XmlElement t, ParserBase parser, TasksManager tasksManager)
             : this(parser, new TaskConfig(t.GetAttribute("Dir"), t.GetAttribute("Format")) { Prefix = t.GetAttribute("Prefix") }, t.GetAttribute("Url"), tasksManager, null)
         {
             Id = new Guid(t.GetAttribute("Id"));
             m_resultFilePath = t.GetAttribute("ResultFilePath");
-            if (t.GetAttribute("Status") == TaskStatus.Complete.ToString())
+            TaskStatus status = (TaskStatus)Enum.Parse(typeof(TaskStatus), t.GetAttribute("Status"));
+            if (status == TaskStatus.Complete || status == TaskStatus.Failed)
             {
-                m_TaskStatus = TaskStatus.Complete;
+                m_TaskStatus = status;
             }
         }
 
