@@ -215,13 +215,15 @@ namespace WebStandIn
             }
         }
 
+        // A file without an extension is a page when it starts with '<', else a media file (such as "videoplayback?id=").
         static string ContentType(string file)
         {
             string name = Path.GetFileName(file);
             if (name.Contains("?")) name = name.Substring(0, name.IndexOf('?'));
             switch (Path.GetExtension(name).ToLowerInvariant())
             {
-                case "": case ".html": case ".htm": return "text/html; charset=utf-8";
+                case "": return new StreamReader(file).ReadLine()?.TrimStart().StartsWith("<") != false ? "text/html; charset=utf-8" : "application/octet-stream";
+                case ".html": case ".htm": return "text/html; charset=utf-8";
                 case ".json": return "application/json";
                 case ".js": return "application/javascript";
                 case ".m3u8": return "application/vnd.apple.mpegurl";
