@@ -67,6 +67,19 @@ namespace Downloader.Tests
         }
 
         [Fact]
+        public void VideoIsDownloadedInRangesOfTheSizeItsHeadGives()
+        {
+            byte[] video = TaskRun.Bytes(200000);
+            Web.Put("https://rr.googlevideo.com/videoplayback?id=dl11&itag=18", video);
+            var run = new TaskRun();
+
+            run.Start(new Parser.Tasks.VideoTask(youTube, new Parser.Tasks.TaskConfig(run.Dir, "mp4"), WatchPage("dl11", ""), run.Manager, null));
+
+            Assert.Equal("Complete " + run.Dir + "/Rock & Roll.mp4", run.WaitForEnd());
+            Assert.Equal(video, System.IO.File.ReadAllBytes(run.Dir + "/Rock & Roll.mp4"));
+        }
+
+        [Fact]
         public void WatchPageGivesItsDetailsAndAKnownLinkForEachFormat()
         {
             string url = WatchPage("w1", "{\"itag\":140,\"url\":\"https://rr.googlevideo.com/videoplayback?id=w1\\u0026itag=140\"},"
