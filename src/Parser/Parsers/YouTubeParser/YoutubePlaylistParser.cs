@@ -3,36 +3,16 @@ using Parser.Parsers.Base;
 
 namespace Parser.Parsers.YouTubeParser
 {
-    public class YoutubePlaylistParser : ParserBase
+    public class YoutubePlaylistParser : SiteParser
     {
         public YoutubePlaylistParser(AuthenticatorBase authenticator, YouTubeParser youTubeParser)
-            : base(authenticator)
+            : this(authenticator, ParserId.YouTubePlaylist, @"youtube\.com/playlist\?list=")
         {
         }
 
-        public override string GetSource()
+        protected YoutubePlaylistParser(AuthenticatorBase authenticator, ParserId parserId, string addressPattern)
+            : base(authenticator, "YouTube", parserId, addressPattern, "$^")
         {
-            return "YouTube";
-        }
-
-        public override ParserId GetParserId()
-        {
-            return ParserId.YouTubePlaylist;
-        }
-
-        public override bool IsUrlSupported(string Url)
-        {
-            return base.IsUrlSupported(Url) && Url.ToLower().Contains("youtube.com/playlist?list=");
-        }
-
-        public override bool IsPlaylist(string Url)
-        {
-            return true;
-        }
-
-        public override ParseResult EmptyParseResult()
-        {
-            return new PlaylistParserResult(null, "", GetSource(), "");
         }
 
         protected override ParseResult ParserContent(ParseConfig parseConfig)
@@ -44,8 +24,8 @@ namespace Parser.Parsers.YouTubeParser
                 return ParseUrl(parseConfig2);
             }
             // Title and picture are read the generic way (no link is listed); the videos sit in
-            // playlistVideoRenderer blocks, read like the search results' videoRenderer blocks.
-            PlaylistParserResult result = (PlaylistParserResult)ParseLinkList(parseConfig, "$^");
+            // videoRenderer blocks (playlistVideoRenderer in a playlist), read like search results.
+            PlaylistParserResult result = (PlaylistParserResult)base.ParserContent(parseConfig);
             result.Videos = YouTubeResultsScraper.ParseVideos(parseConfig.PageContent.Replace("\"playlistVideoRenderer\"", "\"videoRenderer\""));
             return result;
         }
