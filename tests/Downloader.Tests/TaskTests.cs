@@ -317,8 +317,10 @@ namespace Downloader.Tests
             try
             {
                 Task task;
-                var run = StartThrottled("6001", TaskRun.Bytes(400 * 1024), out task);
+                var run = StartThrottled("6001", TaskRun.Bytes(600 * 1024), out task);
 
+                // A second takes at most the limit and one more 50 KB read, so 600 KB span at least
+                // four seconds' windows: two whole ones.
                 Assert.StartsWith("Complete", run.WaitForEnd());
                 Assert.InRange(watch.Elapsed.TotalSeconds, 2.0, 15);
             }
