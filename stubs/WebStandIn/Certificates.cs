@@ -29,8 +29,9 @@ namespace WebStandIn
             {
                 if (File.Exists(CaPemPath) && File.Exists(CaKeyPath)) return;
                 Directory.CreateDirectory(folder);
+                // The name differs from CA to CA, so that a trust store holding an older one takes this one too.
                 string tmp = Path.Combine(folder, "ca." + Guid.NewGuid().ToString("N"));
-                OpenSsl($"req -x509 -newkey rsa:2048 -nodes -days 3650 -subj \"/CN=WebStandIn CA\" -addext \"basicConstraints=critical,CA:true\" -addext \"keyUsage=critical,keyCertSign,cRLSign\" -keyout \"{tmp}.key\" -out \"{tmp}.pem\"");
+                OpenSsl($"req -x509 -newkey rsa:2048 -nodes -days 3650 -subj \"/CN=WebStandIn CA {Path.GetFileName(tmp).Substring(3, 8)}\" -addext \"basicConstraints=critical,CA:true\" -addext \"keyUsage=critical,keyCertSign,cRLSign\" -keyout \"{tmp}.key\" -out \"{tmp}.pem\"");
                 File.Delete(CaKeyPath);
                 File.Delete(CaPemPath);
                 File.Move(tmp + ".key", CaKeyPath);
