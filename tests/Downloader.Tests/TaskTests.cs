@@ -299,8 +299,11 @@ namespace Downloader.Tests
         }
     }
 
+    /// <summary>
+    /// Downloads under a speed limit of 100 KB a second, which each test ends.
+    /// </summary>
     [Collection("Settings")]
-    public class ThrottledTaskTests
+    public class ThrottledTaskTests : IDisposable
     {
         private static TaskRun StartThrottled(string id, byte[] video, out Task task)
         {
@@ -310,24 +313,22 @@ namespace Downloader.Tests
             return run;
         }
 
+        public void Dispose()
+        {
+            ConfigurationManager.Instance.SpeedLimit = 0;
+        }
+
         [Fact]
         public void SpeedLimitHolds()
         {
             var watch = Stopwatch.StartNew();
-            try
-            {
-                Task task;
-                var run = StartThrottled("6001", TaskRun.Bytes(600 * 1024), out task);
+            Task task;
+            var run = StartThrottled("6001", TaskRun.Bytes(600 * 1024), out task);
 
-                // A second takes at most the limit and one more 50 KB read, so 600 KB span at least
-                // four seconds' windows: two whole ones.
-                Assert.StartsWith("Complete", run.WaitForEnd());
-                Assert.InRange(watch.Elapsed.TotalSeconds, 2.0, 15);
-            }
-            finally
-            {
-                ConfigurationManager.Instance.SpeedLimit = 0;
-            }
+            // A second takes at most the limit and one more 50 KB read, so 600 KB span at least
+            // four seconds' windows: two whole ones.
+            Assert.StartsWith("Complete", run.WaitForEnd());
+            Assert.InRange(watch.Elapsed.TotalSeconds, 2.0, 15);
         }
 
         private static void PauseMidway(TaskRun run, Task task)
@@ -346,47 +347,33 @@ namespace Downloader.Tests
         [Fact]
         public void PausedTaskResumesAndFinishes()
         {
-            try
-            {
-                byte[] video = TaskRun.Bytes(400 * 1024);
-                Task task;
-                var run = StartThrottled("6002", video, out task);
-                PauseMidway(run, task);
-                Assert.Equal("Pause", run.Events.Last());
+            byte[] video = TaskRun.Bytes(400 * 1024);
+            Task task;
+            var run = StartThrottled("6002", video, out task);
+            PauseMidway(run, task);
+            Assert.Equal("Pause", run.Events.Last());
 
-                task.Resume();
+            task.Resume();
 
-                Assert.StartsWith("Complete", run.WaitForEnd());
-                Assert.Equal(video, File.ReadAllBytes(Path.Combine(run.Dir, "A clip.mp4")));
-            }
-            finally
-            {
-                ConfigurationManager.Instance.SpeedLimit = 0;
-            }
+            Assert.StartsWith("Complete", run.WaitForEnd());
+            Assert.Equal(video, File.ReadAllBytes(Path.Combine(run.Dir, "A clip.mp4")));
         }
 
         [Fact]
         public void SavedTaskIsRestoredByANewManagerAndFinished()
         {
-            try
-            {
-                byte[] video = TaskRun.Bytes(400 * 1024);
-                Task task;
-                var run = StartThrottled("6003", video, out task);
-                PauseMidway(run, task);
+            byte[] video = TaskRun.Bytes(400 * 1024);
+            Task task;
+            var run = StartThrottled("6003", video, out task);
+            PauseMidway(run, task);
 
-                var restored = new TaskRun(Path.Combine(run.Dir, "tasks.xml"));
-                var again = Assert.Single(restored.Manager.Tasks);
-                restored.Watch(again);
-                restored.Manager.AddTaskToQueue(again);
+            var restored = new TaskRun(Path.Combine(run.Dir, "tasks.xml"));
+            var again = Assert.Single(restored.Manager.Tasks);
+            restored.Watch(again);
+            restored.Manager.AddTaskToQueue(again);
 
-                Assert.Equal("Complete " + run.Dir + "/A clip.mp4", restored.WaitForEnd());
-                Assert.Equal(video, File.ReadAllBytes(Path.Combine(run.Dir, "A clip.mp4")));
-            }
-            finally
-            {
-                ConfigurationManager.Instance.SpeedLimit = 0;
-            }
+            Assert.Equal("Complete " + run.Dir + "/A clip.mp4", restored.WaitForEnd());
+            Assert.Equal(video, File.ReadAllBytes(Path.Combine(run.Dir, "A clip.mp4")));
         }
     }
 }
