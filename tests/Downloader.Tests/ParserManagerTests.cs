@@ -24,6 +24,8 @@ namespace Downloader.Tests
 
         [Theory]
         [InlineData("https://rutube.ru/video/0123abcd/", typeof(RutubeParser))]
+        [InlineData("https://rutube.ru/play/embed/0123abcd", typeof(RutubeParser))]
+        [InlineData("https://www.dailymotion.com/embed/video/x7", typeof(EmbeddedParser))]
         [InlineData("https://www.redtube.com/123456", typeof(RedTubeParser))]
         [InlineData("https://vine.co/v/eXaMpLe", typeof(VineParser))]
         [InlineData("https://vine.co/u/12345", typeof(VineUserParser))]
