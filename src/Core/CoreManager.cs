@@ -9,7 +9,7 @@ namespace Core
 
         private readonly object logLock = new object();
 
-        public string ErrorLogPath { get; set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "errors.log");
+        private readonly string errorLogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "errors.log");
 
         /// <summary>
         /// Appends the error to the program's error log.
@@ -18,7 +18,7 @@ namespace Core
         {
             lock (logLock)
             {
-                File.AppendAllText(ErrorLogPath, DateTime.Now.ToString("s") + " [" + code + "] " + message + Environment.NewLine);
+                File.AppendAllText(errorLogPath, DateTime.Now.ToString("s") + " [" + code + "] " + message + Environment.NewLine);
             }
         }
     }

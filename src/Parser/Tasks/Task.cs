@@ -64,19 +64,9 @@ namespace Parser.Tasks
             get { return m_Config; }
         }
 
-        public string Url
-        {
-            get { return m_Url; }
-        }
-
         public TaskStatus Status
         {
             get { return m_TaskStatus; }
-        }
-
-        public bool IsPaused
-        {
-            get { return m_Paused; }
         }
 
         public string ResultFilePath

@@ -12,9 +12,9 @@ namespace Parser.Tasks
     /// </summary>
     public class TasksManager
     {
-        public int MaxDownloads = 2;
+        private const int MaxDownloads = 2;
 
-        public int MaxConversions = 1;
+        private const int MaxConversions = 1;
 
         private readonly ParserManager parserManager;
 
