@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using AuthenticationManager;
+using Core;
 using Parser;
 using Parser.Parsers;
 using Parser.Parsers.Base;
@@ -13,9 +14,9 @@ using Parser.Tasks;
 namespace Downloader
 {
     /// <summary>
-    /// The start: Downloader [--format F] [--dir D] [--itunes] ADDRESS or WORDS or LOCAL FILE.
-    /// With no argument it resumes the saved unfinished tasks. While it runs, a typed p pauses,
-    /// r resumes and q pauses and quits.
+    /// The start: Downloader [--format F] [--dir D] [--itunes] [--search] [--online] ADDRESS or WORDS
+    /// or LOCAL FILE. With no argument it resumes the saved unfinished tasks. While it runs, a typed
+    /// p pauses, r resumes and q pauses and quits.
     /// </summary>
     class Program
     {
@@ -28,6 +29,7 @@ namespace Downloader
             string format = "mp4";
             string dir = Environment.CurrentDirectory;
             bool itunes = false;
+            bool search = false;
             string input = "";
             for (int i = 0; i < args.Length; i++)
             {
@@ -43,23 +45,38 @@ namespace Downloader
                 {
                     itunes = true;
                 }
+                else if (args[i] == "--search")
+                {
+                    search = true;
+                }
+                else if (args[i] == "--online")
+                {
+                    ParserBase.Online = true;
+                }
                 else
                 {
                     input = (input + " " + args[i]).Trim();
                 }
             }
 
+            AppDomain.CurrentDomain.UnhandledException += (s, e) =>
+            {
+                CoreManager.Instance.AddError(e.ExceptionObject + Environment.NewLine + DownloadTask.extraData, 100);
+                Console.WriteLine("Unexpected error, written to the error log: " + ((Exception)e.ExceptionObject).Message);
+                Environment.Exit(1);
+            };
             ServicePointManager.DefaultConnectionLimit = 100;
-            string tasksFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\YouTubeTalmeZo\tasks.xml";
+            string tasksFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Downloader\tasks.xml";
             Directory.CreateDirectory(Path.GetDirectoryName(tasksFile));
-            TasksManager tasksManager = new TasksManager(new ParserManager(new CookieAdder(), null, null, null, null, null, null), tasksFile);
+            ParserManager parserManager = new ParserManager(new CookieAdder(), null, null, null, null, null, null, ParserBase.Online);
+            TasksManager tasksManager = new TasksManager(parserManager, tasksFile);
 
             if (input == "")
             {
                 Task[] unfinished = tasksManager.Tasks.Where(t => t.Status == TaskStatus.Waiting).ToArray();
                 if (unfinished.Length == 0)
                 {
-                    Console.WriteLine("Usage: Downloader [--format F] [--dir D] [--itunes] ADDRESS or WORDS or LOCAL FILE");
+                    Console.WriteLine("Usage: Downloader [--format F] [--dir D] [--itunes] [--search] [--online] ADDRESS or WORDS or LOCAL FILE");
                     return 2;
                 }
                 foreach (Task task in unfinished)
@@ -70,14 +87,19 @@ namespace Downloader
                 return Run(tasksManager, unfinished);
             }
 
-            ParserBase parser = tasksManager.GetParser(input);
-            string url = parser is DownloadByNameParser || parser is ConversionParser ? input : ParserManager.FixUrl(input);
+            ParserBase parser = search ? parserManager.GetParserForUrl(input, parserManager.GetYouTubeSearchResultParser()) : tasksManager.GetParser(input);
+            string url = parser is DownloadByNameParser || parser is ConversionParser || parser is YouTubeSearchResultParser ? input : ParserManager.FixUrl(input);
             if (parser.IsPlaylist(url))
             {
                 PlaylistParserResult list = parser.ParseUrl(new ParseConfig(url, new TaskConfig(dir, format))) as PlaylistParserResult;
                 if (list == null)
                 {
                     Console.WriteLine("Not a list: " + url);
+                    return 1;
+                }
+                if (list.Videos.Count == 0)
+                {
+                    Console.WriteLine("Nothing found: " + url);
                     return 1;
                 }
                 Console.WriteLine(list.Title);
@@ -104,7 +126,7 @@ namespace Downloader
         {
             task.ParseFinished += (s, e) => Console.WriteLine("Parsed: " + e.ParseResult.Title);
             task.ProgressChanged += (s, e) => Console.WriteLine(e.State + " " + e.Percentage.ToString("0.0") + "% " + e.Speed);
-            task.Error += (s, e) => Console.WriteLine("Error: " + e.Error);
+            task.Error += (s, e) => Console.WriteLine("Error: " + e.Error + (task.ParseResult != null && task.ParseResult.AuthenticationNeededReason != AuthenticationNeededReason.None ? " (" + task.ParseResult.AuthenticationNeededReason + ")" : ""));
             task.Complete += (s, e) =>
             {
                 Console.WriteLine("Complete: " + e.FilePath);

@@ -14,7 +14,7 @@ namespace Downloader.Tests
     {
         private static ParserManager NewManager()
         {
-            return new ParserManager(new CookieAdder(), null, null, null, null, null, null);
+            return new ParserManager(new CookieAdder(), null, null, null, null, null, null, ParserBase.Online);
         }
 
         private static ParseResult Parse(ParserManager manager, string url)
@@ -51,11 +51,15 @@ namespace Downloader.Tests
         }
 
         [Fact]
-        public void PlainWordsReachTheSearchParserHandedIn()
+        public void PlainWordsReachTheSearchParserHandedInAndGiveItsList()
         {
+            Web.Put("https://www.youtube.com/results?search_query=funny+cats", "<script>var d = {\"videoRenderer\":{\"videoId\":\"fc1\",\"title\":{\"runs\":[{\"text\":\"Cat\"}]}}};</script>");
             ParserManager manager = NewManager();
             YouTubeSearchResultParser search = manager.GetYouTubeSearchResultParser();
-            Assert.Same(search, manager.GetParserForUrl("funny cats", search));
+            ParserBase parser = manager.GetParserForUrl("funny cats", search);
+            Assert.Same(search, parser);
+            PlaylistVideo video = Assert.Single(((PlaylistParserResult)parser.ParseUrl(new ParseConfig("funny cats", null))).Videos);
+            Assert.Equal("https://www.youtube.com/watch?v=fc1", video.VideoUrl);
         }
 
         [Fact]
@@ -68,9 +72,13 @@ namespace Downloader.Tests
             {
                 ParserBase.Online = true;
                 ParserManager manager = NewManager();
-                // Rutube reads a list in online mode; the single-item parsers come only after the lists.
-                Assert.IsType<RutubeParser>(manager.GetParserForUrl("https://rutube.ru/video/0123abcd/", null, true));
+                // Rutube reads a list of its first variant in online mode; the single-item parsers
+                // come only after the lists.
+                ParserTests.PutRutubeVideo("onl2");
+                PlaylistVideo video = Assert.Single(((PlaylistParserResult)Parse(manager, "http://rutube.ru/video/onl2/")).Videos);
+                Assert.Equal(new[] { "Clip onl2", "http://river.rutube.ru/hls/onl2/seg-360-1.ts", "1:35" }, new[] { video.Title, video.VideoUrl, video.Length });
                 Assert.IsType<VineParser>(manager.GetParserForUrl("https://vine.co/v/eXaMpLe"));
+                Assert.IsType<FC2OnlineParser>(manager.GetParserForUrl("https://video.fc2.com/content/20200101abc"));
                 // Only online mode has the t.co parser, which follows the link to the tweet.
                 VideoParseResult result = (VideoParseResult)Parse(manager, "http://t.co/tweet");
                 Assert.Equal("Twitter", result.Source);

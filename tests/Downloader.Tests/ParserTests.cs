@@ -124,28 +124,4 @@ namespace Downloader.Tests
             Assert.Equal(new[] { "First", "https://soundcloud.com/quiet/first", "https://i1.sndcdn.com/q.jpg" }, new[] { first.Title, first.VideoUrl, first.Image });
         }
     }
-
-    [Collection("Settings")]
-    public class OnlineModeTests
-    {
-        [Fact]
-        public void RutubeInOnlineModeGivesAListOfTheFirstVariant()
-        {
-            ParserTests.PutRutubeVideo("onl2");
-            ParserBase.Online = true;
-            try
-            {
-                var parser = new RutubeParser(null);
-                var result = (PlaylistParserResult)parser.ParseUrl(new ParseConfig("http://rutube.ru/video/onl2/", null));
-
-                Assert.True(parser.IsPlaylist("http://rutube.ru/video/onl2/"));
-                var video = Assert.Single(result.Videos);
-                Assert.Equal(new[] { "Clip onl2", "http://river.rutube.ru/hls/onl2/seg-360-1.ts", "1:35" }, new[] { video.Title, video.VideoUrl, video.Length });
-            }
-            finally
-            {
-                ParserBase.Online = false;
-            }
-        }
-    }
 }
