@@ -33,6 +33,7 @@ namespace Downloader.Tests
         [InlineData("https://www.facebook.com/someone/videos/", typeof(FacebookPagesParser))]
         [InlineData("https://www.instagram.com/someone/", typeof(InstagramUserParser))]
         [InlineData("https://www.instagram.com/stories/someone/", typeof(InstagramStoryParser))]
+        [InlineData("https://www.instagram.com/stories/someone/3141", typeof(InstagramParser))]
         [InlineData("https://www.example.org/some/page.html", typeof(DefaultParser))]
         public void EachAddressReachesItsParser(string url, Type parser)
         {

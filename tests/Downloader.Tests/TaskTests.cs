@@ -276,7 +276,38 @@ namespace Downloader.Tests
         }
 
         [Fact]
-        public void RtmpLinkIsHandedToRtmpdump()
+        public void TweetWithoutAVideoGivesItsPictureAsAJpg()
+        {
+            byte[] picture = TaskRun.Bytes(3000);
+            Web.Put("https://pbs.twimg.com/media/Pic7.jpg", picture);
+            const string url = "https://twitter.com/someone/status/7";
+            Web.Put(url, "<meta property=\"og:image\" content=\"https://pbs.twimg.com/media/Pic7.jpg\">");
+            var run = new TaskRun();
+
+            run.Start(new VideoTask(run.Manager.GetParser(url), new TaskConfig(run.Dir, "mp4"), url, run.Manager, null));
+
+            Assert.Equal("Complete " + run.Dir + "/Pic7.jpg", run.WaitForEnd());
+            Assert.Equal(picture, File.ReadAllBytes(run.Dir + "/Pic7.jpg"));
+        }
+
+        [Fact]
+        public void InstagramPostsPicturesAreKeptAsFilesOfTheirOwn()
+        {
+            Web.Put("https://pics.example.net/a.jpg", TaskRun.Bytes(1000));
+            Web.Put("https://pics.example.net/b.jpg", TaskRun.Bytes(2000));
+            const string url = "https://www.instagram.com/p/Pair/?img_index=1";
+            Web.Put(url, "<meta property=\"og:title\" content=\"Pair\"><meta property=\"og:image\" content=\"https://pics.example.net/a.jpg\">"
+                + "<meta property=\"og:image\" content=\"https://pics.example.net/b.jpg\">");
+            var run = new TaskRun();
+
+            run.Start(new VideoTask(run.Manager.GetParser(url), new TaskConfig(run.Dir, "mp4"), url, run.Manager, null));
+
+            Assert.Equal("Complete " + run.Dir + "/Pair 1.jpg", run.WaitForEnd());
+            Assert.Equal(new long[] { 1000, 2000 }, new[] { "/Pair 1.jpg", "/Pair 2.jpg" }.Select(name => new FileInfo(run.Dir + name).Length));
+        }
+
+        [Fact]
+        public void PagesRtmpAddressIsHandedToRtmpdump()
         {
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
@@ -289,9 +320,10 @@ namespace Downloader.Tests
                 }
             });
             var run = new TaskRun();
+            const string url = "http://stream.example.org/show";
+            Web.Put(url, "<title>Show</title><video src=\"rtmp://127.0.0.1:" + port + "/app/stream\"></video>");
 
-            run.Start(new VideoTask(new LinkParser(new VideoLink("-r \"rtmp://127.0.0.1:" + port + "/app/stream\" -o \"{0}\"", new FormatInfo("flv", 360, 128, false, false))),
-                new TaskConfig(run.Dir, "flv"), "rtmp://127.0.0.1/app/stream", run.Manager, null));
+            run.Start(new VideoTask(run.Manager.GetParser(url), new TaskConfig(run.Dir, "flv"), url, run.Manager, null));
 
             run.WaitForEnd();
             server.Stop();

@@ -11,10 +11,11 @@ namespace Parser.Parsers
         internal const string PostPattern = @"instagram\.com/(p|reel)/";
 
         /// <summary>
-        /// A post's address naming one of its several photos (img_index) goes to InstagramPhotoBulk.
+        /// A post's address naming one of its several photos (img_index) goes to InstagramPhotoBulk;
+        /// a story's item is read here.
         /// </summary>
         public InstagramParser(AuthenticatorBase authenticator)
-            : base(authenticator, "Instagram", ParserId.Instagram, PostPattern + "(?!.*img_index=)")
+            : base(authenticator, "Instagram", ParserId.Instagram, PostPattern + "(?!.*img_index=)|" + InstagramStoryParser.ItemPattern)
         {
         }
     }

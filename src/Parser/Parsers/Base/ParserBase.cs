@@ -167,7 +167,8 @@ namespace Parser.Parsers.Base
 
         /// <summary>
         /// Reads a page generically: its title, its picture and a link for each video address
-        /// in its og:video tags and its video and source elements.
+        /// in its og:video tags and its video and source elements. An rtmp:// address is given as
+        /// rtmpdump's arguments, which write the stream (FLV) to the file named by {0}.
         /// </summary>
         protected virtual ParseResult ParserContent(ParseConfig parseConfig)
         {
@@ -178,10 +179,11 @@ namespace Parser.Parsers.Base
             addresses.AddRange(TagAttributes(page, "source", null));
             foreach (string address in addresses)
             {
-                string url = new Uri(new Uri(parseConfig.Url), address).AbsoluteUri;
+                Uri uri = new Uri(new Uri(parseConfig.Url), address);
+                string url = uri.Scheme == "rtmp" ? "-r \"" + uri.AbsoluteUri + "\" -o \"{0}\"" : uri.AbsoluteUri;
                 if (!links.Exists(link => link.Url[0] == url))
                 {
-                    string format = Path.GetExtension(new Uri(url).AbsolutePath).TrimStart('.').ToLower();
+                    string format = uri.Scheme == "rtmp" ? "flv" : Path.GetExtension(uri.AbsolutePath).TrimStart('.').ToLower();
                     links.Add(new VideoLink(url, new FormatInfo(format == "" ? "mp4" : format, 0, 128, false, false)));
                 }
             }
@@ -225,7 +227,7 @@ namespace Parser.Parsers.Base
         /// For each tag of that name whose key attribute (property, or name for meta tags) has one
         /// of the values, its content attribute; with no key, each such tag's src attribute.
         /// </summary>
-        private static List<string> TagAttributes(string page, string tag, string key, params string[] values)
+        protected static List<string> TagAttributes(string page, string tag, string key, params string[] values)
         {
             List<string> result = new List<string>();
             foreach (Match tagMatch in Regex.Matches(page, "<" + tag + @"\s[^>]*>", RegexOptions.IgnoreCase))
