@@ -8,7 +8,7 @@ namespace Configuration
         public static readonly GlobalConfiguration Instance = new GlobalConfiguration();
 
         /// <summary>
-        /// A program older than this version deciphers YouTube signatures only in the script engine.
+        /// A program older than this version deciphers no YouTube signatures: formats that need one are left out.
         /// </summary>
         public string Fallback { get; set; } = ConfigurationManager.Setting("Fallback", "0.0");
 

@@ -36,12 +36,12 @@ namespace Downloader.Tests
         /// Puts a watch page whose player response holds these formats, with the player script at
         /// a path of the video's own; returns the page's address.
         /// </summary>
-        private static string WatchPage(string id, string adaptiveFormats, string playerTag = null)
+        private static string WatchPage(string id, string adaptiveFormats)
         {
             string player = "/s/player/" + id + "/player_ias.vflset/en_US/base.js";
             Web.Put("https://www.youtube.com" + player, PlayerScript);
             string url = "https://www.youtube.com/watch?v=" + id;
-            Web.Put(url, "<html><head><title>Clip - YouTube</title>" + (playerTag ?? "<script>ytcfg.set({\"jsUrl\":\"" + player + "\"});</script>")
+            Web.Put(url, "<html><head><title>Clip - YouTube</title><script>ytcfg.set({\"jsUrl\":\"" + player + "\"});</script>"
                 + "</head><body><script>var ytInitialPlayerResponse = {\"streamingData\":{\"formats\":[{\"itag\":18,\"url\":\"https://rr.googlevideo.com/videoplayback?id="
                 + id + "\\u0026itag=18\"}],\"adaptiveFormats\":[" + adaptiveFormats + "]},\"videoDetails\":{\"videoId\":\"" + id
                 + "\",\"title\":\"Rock \\u0026 Roll\",\"lengthSeconds\":\"213\",\"author\":\"The Band\",\"thumbnail\":{\"thumbnails\":"
@@ -105,17 +105,22 @@ namespace Downloader.Tests
         }
 
         [Fact]
-        public void SignatureIsDecipheredInTheScriptEngineWhenTheFallbackIsNewerThanTheProgram()
+        public void PlainAddressFormatIsDownloadedWhenTheFallbackIsNewerThanTheProgram()
         {
-            string url = WatchPage("f3", "{\"itag\":22,\"signatureCipher\":\"" + Cipher + "f3\"}",
-                "<script src=\"/s/player/f3/player_ias.vflset/en_US/base.js\"></script>");
+            byte[] video = TaskRun.Bytes(1000);
+            Web.Put("https://rr.googlevideo.com/videoplayback?id=f3&itag=18", video);
+            string url = WatchPage("f3", "{\"itag\":22,\"signatureCipher\":\"" + Cipher + "f3\"}");
             string fallback = GlobalConfiguration.Instance.Fallback;
             GlobalConfiguration.Instance.Fallback = "99.0";
             try
             {
-                ParseResult result = youTube.ParseUrl(new ParseConfig(url, null));
+                var run = new TaskRun();
 
-                Assert.Equal("https://rr.googlevideo.com/videoplayback?id=f3&sig=FEDCBA987654321016", Link(result, 22).Url.Single());
+                run.Start(new Parser.Tasks.VideoTask(youTube, new Parser.Tasks.TaskConfig(run.Dir, "mp4"), url, run.Manager, null));
+
+                Assert.Equal("Complete " + run.Dir + "/Rock & Roll.mp4", run.WaitForEnd());
+                Assert.Equal(video, System.IO.File.ReadAllBytes(run.Dir + "/Rock & Roll.mp4"));
+                Assert.DoesNotContain("Reconnecting", run.Events);
             }
             finally
             {

@@ -117,7 +117,7 @@ namespace Parser.Parsers.YouTubeParser
                     }
                     if (signature == null)
                     {
-                        signature = JavaScriptSignatureDecryptor.DecryptSignature(cipher["s"], page, this);
+                        continue;
                     }
                     url = cipher["url"] + "&" + (cipher["sp"] ?? "signature") + "=" + signature;
                 }
