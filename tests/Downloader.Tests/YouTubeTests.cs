@@ -208,15 +208,15 @@ namespace Downloader.Tests
             Web.Put("https://www.youtube.com/results?search_query=card+artist", ResultsPage("{\"artistWatchCardRenderer\":{\"title\":{\"simpleText\":\"Artist\"},"
                 + "\"navigationEndpoint\":{\"watchEndpoint\":{\"videoId\":\"pl1\",\"playlistId\":\"PLcard9\"}}}}," + VideoRenderer("other", "Other")));
             Web.Put("https://www.youtube.com/playlist?list=PLcard9", "<html><head><meta property=\"og:title\" content=\"Artist Mix\"></head><body><script>var ytInitialData = "
-                + "{\"contents\":[" + VideoRenderer("pl1", "Track One").Replace("videoRenderer", "playlistVideoRenderer") + ","
-                + VideoRenderer("pl2", "Track Two").Replace("videoRenderer", "playlistVideoRenderer") + "]};</script></body></html>");
+                + "{\"contents\":[{\"playlistVideoRenderer\":{\"videoId\":\"pl1\",\"title\":{\"runs\":[{\"text\":\"Track One\"}]},\"index\":{\"simpleText\":\"1\"}}},"
+                + "{\"playlistVideoRenderer\":{\"videoId\":\"pl2\",\"title\":{\"runs\":[{\"text\":\"Track Two\"}]},\"index\":{\"simpleText\":\"2\"}}}]};</script></body></html>");
 
             PlaylistParserResult result = (PlaylistParserResult)new YouTubeSearchResultParser(null, youTube, new YoutubePlaylistParser(null, youTube))
                 .ParseUrl(new ParseConfig("card artist", null));
 
             Assert.Equal("Artist Mix", result.Title);
             Assert.Equal(new[] { "https://www.youtube.com/watch?v=pl1", "https://www.youtube.com/watch?v=pl2" }, result.Videos.Select(video => video.VideoUrl));
-            Assert.Equal("Track Two", result.Videos[1].Title);
+            Assert.Equal(new[] { "Track One", "Track Two" }, result.Videos.Select(video => video.Title));
         }
 
         [Fact]

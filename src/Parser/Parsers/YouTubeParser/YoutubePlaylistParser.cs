@@ -25,8 +25,10 @@ namespace Parser.Parsers.YouTubeParser
             }
             // Title and picture are read the generic way (no link is listed); the videos sit in
             // videoRenderer blocks (playlistVideoRenderer in a playlist), read like search results.
+            // A search result's title ends at its publishedTimeText, a playlist entry's at its index.
             PlaylistParserResult result = (PlaylistParserResult)base.ParserContent(parseConfig);
-            result.Videos = YouTubeResultsScraper.ParseVideos(parseConfig.PageContent.Replace("\"playlistVideoRenderer\"", "\"videoRenderer\""));
+            result.Videos = YouTubeResultsScraper.ParseVideos(parseConfig.PageContent.Replace("\"playlistVideoRenderer\"", "\"videoRenderer\"")
+                .Replace("\"index\":{", "\"publishedTimeText\":{"));
             return result;
         }
     }
