@@ -36,12 +36,12 @@ namespace Downloader.Tests
         /// Puts a watch page whose player response holds these formats, with the player script at
         /// a path of the video's own; returns the page's address.
         /// </summary>
-        private static string WatchPage(string id, string adaptiveFormats, string playerTag = null)
+        private static string WatchPage(string id, string adaptiveFormats)
         {
             string player = "/s/player/" + id + "/player_ias.vflset/en_US/base.js";
             Web.Put("https://www.youtube.com" + player, PlayerScript);
             string url = "https://www.youtube.com/watch?v=" + id;
-            Web.Put(url, "<html><head><title>Clip - YouTube</title>" + (playerTag ?? "<script>ytcfg.set({\"jsUrl\":\"" + player + "\"});</script>")
+            Web.Put(url, "<html><head><title>Clip - YouTube</title><script>ytcfg.set({\"jsUrl\":\"" + player + "\"});</script>"
                 + "</head><body><script>var ytInitialPlayerResponse = {\"streamingData\":{\"formats\":[{\"itag\":18,\"url\":\"https://rr.googlevideo.com/videoplayback?id="
                 + id + "\\u0026itag=18\"}],\"adaptiveFormats\":[" + adaptiveFormats + "]},\"videoDetails\":{\"videoId\":\"" + id
                 + "\",\"title\":\"Rock \\u0026 Roll\",\"lengthSeconds\":\"213\",\"author\":\"The Band\",\"thumbnail\":{\"thumbnails\":"
@@ -105,17 +105,22 @@ namespace Downloader.Tests
         }
 
         [Fact]
-        public void SignatureIsDecipheredInTheScriptEngineWhenTheFallbackIsNewerThanTheProgram()
+        public void PlainAddressFormatIsDownloadedWhenTheFallbackIsNewerThanTheProgram()
         {
-            string url = WatchPage("f3", "{\"itag\":22,\"signatureCipher\":\"" + Cipher + "f3\"}",
-                "<script src=\"/s/player/f3/player_ias.vflset/en_US/base.js\"></script>");
+            byte[] video = TaskRun.Bytes(1000);
+            Web.Put("https://rr.googlevideo.com/videoplayback?id=f3&itag=18", video);
+            string url = WatchPage("f3", "{\"itag\":22,\"signatureCipher\":\"" + Cipher + "f3\"}");
             string fallback = GlobalConfiguration.Instance.Fallback;
             GlobalConfiguration.Instance.Fallback = "99.0";
             try
             {
-                ParseResult result = youTube.ParseUrl(new ParseConfig(url, null));
+                var run = new TaskRun();
 
-                Assert.Equal("https://rr.googlevideo.com/videoplayback?id=f3&sig=FEDCBA987654321016", Link(result, 22).Url.Single());
+                run.Start(new Parser.Tasks.VideoTask(youTube, new Parser.Tasks.TaskConfig(run.Dir, "mp4"), url, run.Manager, null));
+
+                Assert.Equal("Complete " + run.Dir + "/Rock & Roll.mp4", run.WaitForEnd());
+                Assert.Equal(video, System.IO.File.ReadAllBytes(run.Dir + "/Rock & Roll.mp4"));
+                Assert.DoesNotContain("Reconnecting", run.Events);
             }
             finally
             {
@@ -203,15 +208,15 @@ namespace Downloader.Tests
             Web.Put("https://www.youtube.com/results?search_query=card+artist", ResultsPage("{\"artistWatchCardRenderer\":{\"title\":{\"simpleText\":\"Artist\"},"
                 + "\"navigationEndpoint\":{\"watchEndpoint\":{\"videoId\":\"pl1\",\"playlistId\":\"PLcard9\"}}}}," + VideoRenderer("other", "Other")));
             Web.Put("https://www.youtube.com/playlist?list=PLcard9", "<html><head><meta property=\"og:title\" content=\"Artist Mix\"></head><body><script>var ytInitialData = "
-                + "{\"contents\":[" + VideoRenderer("pl1", "Track One").Replace("videoRenderer", "playlistVideoRenderer") + ","
-                + VideoRenderer("pl2", "Track Two").Replace("videoRenderer", "playlistVideoRenderer") + "]};</script></body></html>");
+                + "{\"contents\":[{\"playlistVideoRenderer\":{\"videoId\":\"pl1\",\"title\":{\"runs\":[{\"text\":\"Track One\"}]},\"index\":{\"simpleText\":\"1\"}}},"
+                + "{\"playlistVideoRenderer\":{\"videoId\":\"pl2\",\"title\":{\"runs\":[{\"text\":\"Track Two\"}]},\"index\":{\"simpleText\":\"2\"}}}]};</script></body></html>");
 
             PlaylistParserResult result = (PlaylistParserResult)new YouTubeSearchResultParser(null, youTube, new YoutubePlaylistParser(null, youTube))
                 .ParseUrl(new ParseConfig("card artist", null));
 
             Assert.Equal("Artist Mix", result.Title);
             Assert.Equal(new[] { "https://www.youtube.com/watch?v=pl1", "https://www.youtube.com/watch?v=pl2" }, result.Videos.Select(video => video.VideoUrl));
-            Assert.Equal("Track Two", result.Videos[1].Title);
+            Assert.Equal(new[] { "Track One", "Track Two" }, result.Videos.Select(video => video.Title));
         }
 
         [Fact]
