@@ -14,11 +14,7 @@ class UnicodeUnescaper
 		return UnicodeUnescaper.unicodeEscapeRegex.Replace(text, UnicodeUnescaper.UnicodeEscapeEvaluator.cachedEvaluator ?? (UnicodeUnescaper.UnicodeEscapeEvaluator.cachedEvaluator = new MatchEvaluator(UnicodeUnescaper.UnicodeEscapeEvaluator.instance.ReplaceMatch)));
 	}
 
-	/// <summary>
-	/// The class also accepts non-hex letters; int.Parse with HexNumber then throws a
-	/// FormatException for them.
-	/// </summary>
-	private static Regex unicodeEscapeRegex = new Regex("\\\\u(?<Value>[a-zA-Z0-9]{4})", RegexOptions.Compiled);
+	private static Regex unicodeEscapeRegex = new Regex("\\\\u(?<Value>[0-9a-fA-F]{4})", RegexOptions.Compiled);
 
 	[Serializable]
 	private sealed class UnicodeEscapeEvaluator

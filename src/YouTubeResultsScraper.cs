@@ -63,6 +63,10 @@ static class YouTubeResultsScraper
 	private static string ExtractTitle(string renderer)
 	{
 		int num = renderer.IndexOf("\"title\"");
+		if (num == -1)
+		{
+			return "";
+		}
 		int num2 = renderer.IndexOf("\"publishedTimeText\"", num);
 		if (num2 != -1)
 		{
@@ -75,7 +79,12 @@ static class YouTubeResultsScraper
 		{
 			num3 = renderer.IndexOf("\"text\":\"", num) + 8;
 		}
-		int num4 = -1;
+		// -1 plus 8 is 7: there is no "text" field either, so no title.
+		if (num3 == 7)
+		{
+			return "";
+		}
+		int num4 = num3;
 		// The closing quote is the first quote not preceded by a backslash; the match index points
 		// at the preceding character, hence the +1.
 		Match match = Regex.Match(renderer.Substring(num3), "[^\\\\]\"");

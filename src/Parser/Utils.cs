@@ -128,11 +128,11 @@ namespace Parser
 					}
 					catch
 					{
-						text += array[i];
+						text += "\\u" + array[i];
 						continue;
 					}
 				}
-				text += array[i];
+				text += "\\u" + array[i];
 			}
 			return text.Replace("\\n", " - ");
 		}

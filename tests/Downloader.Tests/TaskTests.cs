@@ -241,38 +241,80 @@ namespace Downloader.Tests
             Web.Put("https://cf-hls-media.sndcdn.com/playlist/" + id + ".m3u8", playlist);
         }
 
-        [Fact]
-        public void VideoOnlyLinkIsMuxedWithItsAudio()
+        /// <summary>
+        /// The audio is put either before the task starts or only once its size probe has failed.
+        /// </summary>
+        [Theory]
+        [InlineData("a.m4a", false)]
+        [InlineData("late.m4a", true)]
+        public void VideoOnlyLinkIsMuxedWithItsAudio(string audioName, bool putOnceParsed)
         {
             Web.Put("https://media.example.com/v.mp4", TaskRun.Media("-f lavfi -i testsrc=d=2:s=64x48", "mp4"));
-            Web.Put("https://media.example.com/a.m4a", TaskRun.Media("-f lavfi -i sine=d=2", "m4a"));
+            byte[] audio = TaskRun.Media("-f lavfi -i sine=d=2", "m4a");
+            string audioUrl = "https://media.example.com/" + audioName;
             var link = new VideoLink("https://media.example.com/v.mp4", new FormatInfo("mp4", 48, -1, false, false))
             {
-                Audio = new VideoLink("https://media.example.com/a.m4a", new FormatInfo("m4a", 0, 128, false, false))
+                Audio = new VideoLink(audioUrl, new FormatInfo("m4a", 0, 128, false, false))
             };
             var run = new TaskRun();
+            var task = new VideoTask(new LinkParser(link), new TaskConfig(run.Dir, "mp4"), "https://media.example.com/muxed", run.Manager, null);
+            if (putOnceParsed)
+            {
+                task.ParseFinished += (s, e) => Web.Put(audioUrl, audio);
+            }
+            else
+            {
+                Web.Put(audioUrl, audio);
+            }
 
-            run.Start(new VideoTask(new LinkParser(link), new TaskConfig(run.Dir, "mp4"), "https://media.example.com/muxed", run.Manager, null));
+            run.Start(task);
 
             Assert.Equal("Complete " + run.Dir + "/Linked.mp4", run.WaitForEnd());
             var file = TagLib.File.Create(Path.Combine(run.Dir, "Linked.mp4"));
             Assert.Equal(TagLib.MediaTypes.Video | TagLib.MediaTypes.Audio, file.Properties.MediaTypes);
         }
 
-        [Fact]
-        public void LiveM3u8SegmentsAreFetched()
+        /// <summary>
+        /// Segment addresses with a sequence number part and without one.
+        /// </summary>
+        [Theory]
+        [InlineData("live", "sq/0/seg.ts", "sq/1/seg.ts")]
+        [InlineData("plain", "plain/a.ts", "plain/b.ts")]
+        public void LiveM3u8SegmentsAreFetched(string name, string first, string second)
         {
             byte[] one = TaskRun.Bytes(3000), two = TaskRun.Bytes(5000);
-            Web.Put("https://live.example.com/sq/0/seg.ts", one);
-            Web.Put("https://live.example.com/sq/1/seg.ts", two);
-            Web.Put("https://live.example.com/live/index.m3u8", "#EXTM3U\n#EXTINF:1,\nhttps://live.example.com/sq/0/seg.ts\n#EXTINF:1,\nhttps://live.example.com/sq/1/seg.ts\n");
+            Web.Put("https://live.example.com/" + first, one);
+            Web.Put("https://live.example.com/" + second, two);
+            Web.Put("https://live.example.com/" + name + "/index.m3u8", "#EXTM3U\n#EXTINF:1,\nhttps://live.example.com/" + first + "\n#EXTINF:1,\nhttps://live.example.com/" + second + "\n");
             var run = new TaskRun();
 
-            run.Start(new VideoTask(new LinkParser(new VideoLink("https://live.example.com/live/index.m3u8", new FormatInfo("mp4", 360, 128, false, false)) { IsLive = true }),
+            run.Start(new VideoTask(new LinkParser(new VideoLink("https://live.example.com/" + name + "/index.m3u8", new FormatInfo("mp4", 360, 128, false, false)) { IsLive = true }),
                 new TaskConfig(run.Dir, "mp4"), "https://live.example.com/live", run.Manager, null));
 
             Assert.Equal("Complete " + run.Dir + "/Linked.mp4", run.WaitForEnd());
             Assert.Equal(one.Concat(two), File.ReadAllBytes(Path.Combine(run.Dir, "Linked.mp4")));
+        }
+
+        /// <summary>
+        /// Video parts joined by ffmpeg's concat, and a video muxed with its audio, where ffmpeg
+        /// can't read the downloaded files.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FailedFfmpegMergeIsAConversionErrorThatKeepsTheDownloadedFiles(bool withAudio)
+        {
+            Web.Put("https://media.example.com/bad-1.mp4", TaskRun.Bytes(3000));
+            Web.Put("https://media.example.com/bad-2.mp4", TaskRun.Bytes(2000));
+            var link = withAudio
+                ? new VideoLink("https://media.example.com/bad-1.mp4", new FormatInfo("mp4", 48, -1, false, false)) { Audio = new VideoLink("https://media.example.com/bad-2.mp4", new FormatInfo("m4a", 0, 128, false, false)) }
+                : new VideoLink(new List<string> { "https://media.example.com/bad-1.mp4", "https://media.example.com/bad-2.mp4" }, new FormatInfo("mp4", 48, 128, false, false));
+            var run = new TaskRun();
+
+            run.Start(new VideoTask(new LinkParser(link), new TaskConfig(run.Dir, "mp4"), "https://media.example.com/bad", run.Manager, null));
+
+            Assert.Equal("Error ConversionError", run.WaitForEnd());
+            Assert.Equal(new long[] { 2000, 3000 }, Directory.GetFiles(run.Dir, "*.m*").Select(file => new FileInfo(file).Length).OrderBy(length => length));
         }
 
         [Fact]

@@ -145,7 +145,7 @@ namespace Downloader.Tests
             Web.Put(url, "<script>var ytInitialPlayerResponse = \"{\\\"streamingData\\\":{\\\"adaptiveFormats\\\":["
                 + "{\\\"itag\\\":137,\\\"url\\\":\\\"https:\\/\\/rr.googlevideo.com\\/v?itag=137\\\"},{\\\"itag\\\":139,\\\"url\\\":\\\"https:\\/\\/rr.googlevideo.com\\/v?itag=139\\\"},"
                 + "{\\\"itag\\\":251,\\\"url\\\":\\\"https:\\/\\/rr.googlevideo.com\\/v?itag=251\\\"},{\\\"itag\\\":140,\\\"url\\\":\\\"https:\\/\\/rr.googlevideo.com\\/v?itag=140\\\"}]},"
-                + "\\\"videoDetails\\\":{\\\"title\\\":\\\"Caf\\u00e9\\\"}}\";</script>");
+                + "\\\"videoDetails\\\":{\\\"title\\\":\\\"Caf\\u00e9\\\",\\\"shortDescription\\\":\\\"Saved in C:\\\\\\\\users\\\"}}\";</script>");
 
             VideoParseResult result = (VideoParseResult)youTube.ParseUrl(new ParseConfig(url, null));
 

@@ -82,7 +82,7 @@ namespace Parser.Parsers
                 return EmptyParseResult();
             string title = FixTitle(HttpUtility.HtmlDecode(FindStringBetween(parseConfig.PageContent, "<title>", "</title>")));
             // The last path segment, e.g. "tracks", bounds the HTML link search below.
-            string graphId = parseConfig.Url.Split('/').Last();
+            string graphId = Regex.Escape(parseConfig.Url.Split('?')[0].Split('/').Last());
             string preview = FixPreview(parseConfig.PageContent);
             List<PlaylistVideo> list = ExtractUrlFromJSON(parseConfig.PageContent);
             // The HTML links are used only when the user stream API yields nothing.

@@ -139,9 +139,9 @@ namespace Parser.Tasks
             }
 
             var IsMergingVideoAndAudioNeededList = t.GetElementsByTagName("IsMergingVideoAndAudioNeeded");
-            if (IsMergingVideoAndAudioNeededList.Count > 0 && Boolean.Parse(IsMergingVideoAndAudioNeededList[0].InnerText))
+            if (IsMergingVideoAndAudioNeededList.Count > 0)
             {
-                m_IsMergingVideoAndAudioNeeded = true;
+                m_IsMergingVideoAndAudioNeeded = Boolean.Parse(IsMergingVideoAndAudioNeededList[0].InnerText);
             }
             else
             {
@@ -312,8 +312,8 @@ namespace Parser.Tasks
                 {
                     if (DownloadLink.Url.Count < 10)
                     {
-                        size = GetFileSize(DownloadLink.Url[i], DownloadLink.Referer);
-                        isFileSizeReal = true;
+                        size = Math.Max(GetFileSize(DownloadLink.Url[i], DownloadLink.Referer), 0);
+                        isFileSizeReal = size > 0;
                     }
                     else
                     {
@@ -766,6 +766,13 @@ namespace Parser.Tasks
                 //Load Metadata - M3U8 files links list
                 UpdateM3U8Links();
 
+                if (m_Files[0].m3u8Links.Count == 0)
+                {
+                    m_TaskStatus = TaskStatus.Failed;
+                    OnError(new TaskErrorEventArgs(TaskErrors.ParseError));
+                    return;
+                }
+
                 m_Files[0].FileSize = m_Files[0].m3u8Links.Count * 1000000;
             }
 
@@ -1161,7 +1168,7 @@ namespace Parser.Tasks
                 return seqNumFromLink.Groups["sq"].Value;
             }
 
-            return null;
+            return url;
         }
 
         private void ReadPosition(long bytesVal, out int fileNumber, out long currentFilePosition)
@@ -1199,14 +1206,16 @@ namespace Parser.Tasks
             bool isRedirected;
             bool unavailable;
 
-            var webResponse = HttpUtils.GetWebResponse(url, bytesDownloaded, long.MaxValue, out isRedirected, out unavailable, m_Parser.Authenticator, referer);
+            var webResponse = HttpUtils.GetWebResponse(url, 0, long.MaxValue, out isRedirected, out unavailable, m_Parser.Authenticator, referer);
 
             if (webResponse != null)
             { 
-                return webResponse.ContentLength;
+                long size = webResponse.ContentLength;
+                webResponse.Close();
+                return size;
             }
 
-            return 0; // if failed to get webResponse return 0
+            return -1; // if failed to get webResponse return -1
         }
 
         private FileMode GetFileMode()
@@ -1438,6 +1447,11 @@ namespace Parser.Tasks
                     }
                     catch { }
                 }
+
+                if (convertProcess.ExitCode != 0)
+                {
+                    return false;
+                }
             }
 
             // remove streams from single stream in pool
@@ -1608,6 +1622,10 @@ namespace Parser.Tasks
                     {
                         Thread.Sleep(2000);
                     }
+                    else
+                    {
+                        saveFilePath = sourceFilePath;
+                    }
                 }
             }
 
@@ -1670,6 +1688,11 @@ namespace Parser.Tasks
                 return false;
             }
 
+            if (convertProcess.ExitCode != 0)
+            {
+                return false;
+            }
+
             foreach (var file in m_Files)
             {
                 try
@@ -1706,24 +1729,24 @@ namespace Parser.Tasks
                             var imageStream = webResponse.GetResponseStream();
                             byte[] buffer = new byte[1024];
 
-                            FileStream imageFileStream = new FileStream(GetAttachImageFullFilePath(), FileMode.Create);
-
                             // download image from webResponse
                             int size;
                             long total = 0;
-                            while ((size = imageStream.Read(buffer, 0, buffer.Length)) != 0)
+                            using (FileStream imageFileStream = new FileStream(GetAttachImageFullFilePath(), FileMode.Create))
                             {
-                                total += size;
-                                imageFileStream.Write(buffer, 0, size);
+                                while ((size = imageStream.Read(buffer, 0, buffer.Length)) != 0)
+                                {
+                                    total += size;
+                                    imageFileStream.Write(buffer, 0, size);
+                                }
                             }
-                            imageFileStream.Close();
 
                             if (total <= 127492)
                             {
                                 TagLib.IPicture picture = new TagLib.Picture(GetAttachImageFullFilePath());
 
                                 picture.Type = TagLib.PictureType.Other;
-                                picture.MimeType = GetThumbnailContentType(GetAttachImageFullFilePath());
+                                picture.MimeType = GetThumbnailContentType(m_ParseResult.Image);
 
                                 f.Tag.Pictures = new TagLib.IPicture[] { picture };
                             }
@@ -1731,6 +1754,10 @@ namespace Parser.Tasks
                         catch
                         {
                             CoreManager.Instance.AddError("Attach Image", 600);
+                        }
+                        finally
+                        {
+                            webResponse.Close();
                         }
                     }
 

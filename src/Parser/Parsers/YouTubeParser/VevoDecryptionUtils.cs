@@ -35,6 +35,10 @@ namespace Parser.Parsers.YouTubeParser
                 if (!VevoDecryptionUtils.vevoDecryptInstructionsByJsFile.ContainsKey(decryptJsFile) && !Utils.IsNewerVersion(ConfigurationManager.Instance.Version, GlobalConfiguration.Instance.Fallback))
                 {
                     string jsFileContents = DownloadPlayerScript(decryptJsFile, parser);
+                    if (jsFileContents == null)
+                    {
+                        return null;
+                    }
 
                     Match match = Regex.Match(jsFileContents, @"\.set\(""signature"",([a-zA-Z|$]{2})\(");
                     string functionName = match.Groups[match.Groups.Count - 1].Value;
@@ -76,9 +80,9 @@ namespace Parser.Parsers.YouTubeParser
                     if (tmpRes.Length == 1)
                     {
                         functionName = functionName.Replace("$", "\\$");
-                        var newDecryptRegex = @"[^A-Ba-z]" + functionName + @"=function\([^\{]*\{(?<lines>[^\}]*\.join[^\}]*)\}";
+                        var newDecryptRegex = @"[^A-Za-z]" + functionName + @"=function\([^\{]*\{(?<lines>[^\}]*\.join[^\}]*)\}";
                         match = Regex.Match(jsFileContents, newDecryptRegex);
-                        decryptFunctionSet = match.Groups["lines"].Value;
+                        decryptFunctionSet = match.Success ? match.Groups["lines"].Value : null;
                     }
                     else
                     {
@@ -103,8 +107,8 @@ namespace Parser.Parsers.YouTubeParser
                         resolveFunctionCalls(vevoDecryptInstructionsByJsFile[decryptJsFile], jsFileContents);
                     }
                 }
-                last_ = vevoDecryptInstructionsByJsFile[decryptJsFile];
-                return vevoDecryptInstructionsByJsFile[decryptJsFile];
+                vevoDecryptInstructionsByJsFile.TryGetValue(decryptJsFile, out last_);
+                return last_;
             }
         }
 
@@ -135,7 +139,7 @@ namespace Parser.Parsers.YouTubeParser
                     funcName = area3.Split(new char[] { '.' }).Last<string>();
                 }
                 String[] funcSet = js.Split(new string[] { funcName + ":function" }, StringSplitOptions.RemoveEmptyEntries);
-                if (funcSet.Length == 0)
+                if (funcSet.Length <= 1)
                 {
                     funcSet = js.Split(new string[] { "function " + funcName + "(" }, StringSplitOptions.RemoveEmptyEntries);
                 }
