@@ -367,7 +367,7 @@ namespace Downloader.Tests
 
             run.Start(new VideoTask(run.Manager.GetParser(url), new TaskConfig(run.Dir, "flv"), url, run.Manager, null));
 
-            run.WaitForEnd();
+            Assert.Equal("Error ParseError", run.WaitForEnd());
             server.Stop();
             Assert.Equal(3, firstByte.Result);
         }

@@ -690,6 +690,13 @@ namespace Parser.Tasks
                 Thread.Sleep(200);
             }
 
+            if (rtmpProcess.ExitCode != 0)
+            {
+                m_TaskStatus = TaskStatus.Failed;
+
+                OnError(new TaskErrorEventArgs(TaskErrors.ParseError));
+            }
+
             rtmpProcess = null;
         }
 
