@@ -1023,13 +1023,13 @@ namespace Parser.Tasks
 
         private static int Read(long bufferSize, Stream outputNetworkStream, byte[] buffer)
         {
-            while (global::h.a())
+            while (DownloadThrottle.IsSpeedLimitReached())
             {
                 Thread.Sleep(50);
             }
 
             int result = outputNetworkStream.Read(buffer, 0, (int)(bufferSize));
-            global::h.a((long)result);
+            DownloadThrottle.CountBytesRead(result);
             return result;
         }
 

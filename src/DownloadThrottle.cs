@@ -4,7 +4,7 @@ using Configuration;
 /// <summary>
 /// The download throttle that every download shares.
 /// </summary>
-class h
+class DownloadThrottle
 {
     private static readonly object syncRoot = new object();
 
@@ -15,7 +15,7 @@ class h
     /// <summary>
     /// Counts bytes read.
     /// </summary>
-    internal static void a(long bytes)
+    internal static void CountBytesRead(long bytes)
     {
         lock (syncRoot)
         {
@@ -27,7 +27,7 @@ class h
     /// <summary>
     /// True while the bytes of the current second pass the speed limit (none when it is 0).
     /// </summary>
-    internal static bool a()
+    internal static bool IsSpeedLimitReached()
     {
         long limit = ConfigurationManager.Instance.SpeedLimit * 1024;
         lock (syncRoot)
