@@ -581,7 +581,7 @@ namespace Parser.Tasks
             {
                 m_TaskStatus = TaskStatus.Downloading;
 
-                if (!m_TasksManager.a(this))
+                if (!m_TasksManager.AddTaskToDownloadingQueueIfNeeded(this))
                 {
                     m_IsInQueue = false;
 

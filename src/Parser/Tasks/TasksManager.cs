@@ -113,7 +113,7 @@ namespace Parser.Tasks
         /// True when the task must wait because enough downloads already run; it is started
         /// again when one ends.
         /// </summary>
-        internal bool a(Task task)
+        internal bool AddTaskToDownloadingQueueIfNeeded(Task task)
         {
             return MustWait(task, downloading, waitingToDownload, MaxDownloads);
         }
