@@ -13,20 +13,19 @@ class JavaScriptSignatureDecryptor
 	/// </summary>
 	private static string FindDecryptFunctionName(string script)
 	{
-		string text = "null\\)(&&\\()?[a-zA-Z_$]+=(?'nfunc'[a-zA-Z_0-9$]+)\\[(?'idx'\\d+)\\]\\([a-zA-Z_$]+\\)";
-		foreach (object obj in Regex.Matches(script, text))
+		string pattern = "null\\)(&&\\()?[a-zA-Z_$]+=(?'nfunc'[a-zA-Z_0-9$]+)\\[(?'idx'\\d+)\\]\\([a-zA-Z_$]+\\)";
+		foreach (Match match in Regex.Matches(script, pattern))
 		{
-			Match match = (Match)obj;
-			string value = match.Groups["nfunc"].Value;
-			int num = int.Parse(match.Groups["idx"].Value);
+			string arrayName = match.Groups["nfunc"].Value;
+			int index = int.Parse(match.Groups["idx"].Value);
 			// A dollar sign in the name is escaped because it is a regex anchor.
-			Match match2 = Regex.Match(script, "var " + value.Replace("$", "\\$") + "\\s*=\\s*\\[(?<arr>.+?)\\]\\s*[,;]");
-			if (match2.Success)
+			Match declaration = Regex.Match(script, "var " + arrayName.Replace("$", "\\$") + "\\s*=\\s*\\[(?<arr>.+?)\\]\\s*[,;]");
+			if (declaration.Success)
 			{
-				return match2.Groups["arr"].Value.Split(new char[]
+				return declaration.Groups["arr"].Value.Split(new char[]
 				{
 					','
-				})[num];
+				})[index];
 			}
 		}
 		return null;
@@ -40,22 +39,22 @@ class JavaScriptSignatureDecryptor
 	{
 		if (!string.IsNullOrEmpty(script) && start >= 0 && start < script.Length)
 		{
-			int num = script.IndexOf("function(", start);
-			if (num == -1)
+			int functionStart = script.IndexOf("function(", start);
+			if (functionStart == -1)
 			{
 				return "";
 			}
-			int num2 = script.IndexOf("=function", num);
-			if (num2 == -1)
+			int nextFunction = script.IndexOf("=function", functionStart);
+			if (nextFunction == -1)
 			{
 				return "";
 			}
-			int num3 = script.LastIndexOf('}', num2);
-			if (num3 == -1)
+			int functionEnd = script.LastIndexOf('}', nextFunction);
+			if (functionEnd == -1)
 			{
 				return "";
 			}
-			return script.Substring(num, num3 - num + 1);
+			return script.Substring(functionStart, functionEnd - functionStart + 1);
 		}
 		return "";
 	}
@@ -63,41 +62,40 @@ class JavaScriptSignatureDecryptor
 	internal static string DecryptSignature(string signature, string source, Parser.Parsers.Base.ParserBase parser)
 	{
 		// One shared V8 engine is used, so calls are serialized under this lock.
-		lock (Parser.Parsers.YouTubeParser.VevoDecryptionUtils.syncRoot)
+		lock (VevoDecryptionUtils.syncRoot)
 		{
 			try
 			{
-				string text = Parser.Parsers.YouTubeParser.VevoDecryptionUtils.DownloadPlayerScript(Parser.Parsers.YouTubeParser.VevoDecryptionUtils.GetPlayerUrl(source), parser);
-				string text2 = FindDecryptFunctionName(text);
-				if (text2 != null)
+				string script = VevoDecryptionUtils.DownloadPlayerScript(VevoDecryptionUtils.GetPlayerUrl(source), parser);
+				string functionName = FindDecryptFunctionName(script);
+				if (functionName != null)
 				{
-					string text3 = "";
-					Match match = Regex.Match(text, "'use strict';var (?<specialVar>[a-zA-Z_$0-9]+)=(?<val>('|\")[^\n]*),\n");
-					if (!match.Success)
+					Match strictVariable = Regex.Match(script, "'use strict';var (?<specialVar>[a-zA-Z_$0-9]+)=(?<val>('|\")[^\n]*),\n");
+					if (!strictVariable.Success)
 					{
-						match = Regex.Match(text, "'use strict';var (?<specialVar>[a-zA-Z_$0-9]+)=(?<val>\\[.*?\"\\])\\,", RegexOptions.Singleline);
+						strictVariable = Regex.Match(script, "'use strict';var (?<specialVar>[a-zA-Z_$0-9]+)=(?<val>\\[.*?\"\\])\\,", RegexOptions.Singleline);
 					}
-					string text4 = "\n" + Regex.Escape(text2) + "\\s*=\\s*function\\s*\\([a-zA-Z\\,]+\\)\\s*\\{";
-					Match match2 = Regex.Match(text, text4, RegexOptions.Multiline);
-					if (match2.Success)
+					string functionPattern = "\n" + Regex.Escape(functionName) + "\\s*=\\s*function\\s*\\([a-zA-Z\\,]+\\)\\s*\\{";
+					Match functionMatch = Regex.Match(script, functionPattern, RegexOptions.Multiline);
+					if (functionMatch.Success)
 					{
-						string text5 = JavaScriptSignatureDecryptor.ExtractFunctionAt(text, match2.Index);
-						if (text5 == "")
+						string function = ExtractFunctionAt(script, functionMatch.Index);
+						if (function == "")
 						{
 							return signature;
 						}
 						// The variable declared after 'use strict' is injected at the top of the
 						// function body, so the function still finds it when evaluated alone.
-						if (match.Success)
+						if (strictVariable.Success)
 						{
-							int num = text5.IndexOf('{');
-							if (num != -1)
+							int bodyStart = function.IndexOf('{');
+							if (bodyStart != -1)
 							{
-								string str = match.Groups["specialVar"].Value + "=" + match.Groups["val"].Value + ";";
-								text5 = text5.Substring(0, num + 1) + str + text5.Substring(num + 1);
+								string declaration = strictVariable.Groups["specialVar"].Value + "=" + strictVariable.Groups["val"].Value + ";";
+								function = function.Substring(0, bodyStart + 1) + declaration + function.Substring(bodyStart + 1);
 							}
 						}
-						string expression = "(" + text5 + ")(" + text3 + HttpUtility.JavaScriptStringEncode(signature, true) + ")";
+						string expression = "(" + function + ")(" + HttpUtility.JavaScriptStringEncode(signature, true) + ")";
 						// Removes early-return typeof guards so the function runs through to its
 						// transform.
 						expression = Regex.Replace(expression, "if\\s*\\(typeof\\s+[a-zA-Z_$][a-zA-Z0-9_$]*===[^\\\\)]*\\)return\\s+\\w+;", "");
