@@ -30,39 +30,39 @@ namespace Parser
 			{
 				return "";
 			}
-			string text = url.ToLower();
-			int num = text.IndexOf("=http%3a%2f%2f");
-			if (num == -1)
+			string lowerUrl = url.ToLower();
+			int valueStart = lowerUrl.IndexOf("=http%3a%2f%2f");
+			if (valueStart == -1)
 			{
-				num = text.IndexOf("=https%3a%2f%2f");
+				valueStart = lowerUrl.IndexOf("=https%3a%2f%2f");
 			}
-			if (num == -1)
+			if (valueStart == -1)
 			{
-				num = text.IndexOf("=http://");
+				valueStart = lowerUrl.IndexOf("=http://");
 			}
-			if (num == -1)
+			if (valueStart == -1)
 			{
-				num = text.IndexOf("=https://");
+				valueStart = lowerUrl.IndexOf("=https://");
 			}
-			if (num == -1)
+			if (valueStart == -1)
 			{
-				num = text.IndexOf("=intent://");
-				if (num > 0)
+				valueStart = lowerUrl.IndexOf("=intent://");
+				if (valueStart > 0)
 				{
 					url = url.Replace("=intent://", "=https://");
 				}
 			}
-			if (num > 0)
+			if (valueStart > 0)
 			{
-				int num2 = url.IndexOf('&', num);
-				if (num2 == -1)
+				int valueEnd = url.IndexOf('&', valueStart);
+				if (valueEnd == -1)
 				{
-					num2 = url.Length;
+					valueEnd = url.Length;
 				}
-				string text2 = HttpUtility.UrlDecode(url.Substring(num + 1, num2 - 1 - num));
-				if (text2 != "https://cdn.embedly.com/")
+				string decodedUrl = HttpUtility.UrlDecode(url.Substring(valueStart + 1, valueEnd - 1 - valueStart));
+				if (decodedUrl != "https://cdn.embedly.com/")
 				{
-					return text2;
+					return decodedUrl;
 				}
 			}
 			return url;
@@ -83,10 +83,10 @@ namespace Parser
 					stringBuilder.Append(item);
 				}
 			}
-			string text = stringBuilder.ToString();
+			string validName = stringBuilder.ToString();
 			// Names are capped at 100 characters, and trailing spaces and dots are trimmed because
 			// Windows does not allow them at the end of file names.
-			return text.Substring(0, Math.Min(100, text.Length)).TrimEnd(new char[]
+			return validName.Substring(0, Math.Min(100, validName.Length)).TrimEnd(new char[]
 			{
 				' ',
 				'.'
@@ -100,41 +100,36 @@ namespace Parser
 
 		public static string ParseJsonString(string str)
 		{
-			string[] array = str.Split(new string[]
+			string[] parts = str.Split(new string[]
 			{
 				"\\u"
 			}, StringSplitOptions.RemoveEmptyEntries);
-			string text = "";
-			int num = 0;
+			string result = "";
+			int first = 0;
 			if (!str.StartsWith("\\u"))
 			{
-				text = array[0];
-				num = 1;
+				result = parts[0];
+				first = 1;
 			}
-			for (int i = num; i < array.Length; i++)
+			for (int i = first; i < parts.Length; i++)
 			{
-				if (array[i].Length >= 4)
+				if (parts[i].Length >= 4)
 				{
 					try
 					{
-						char value = (char)Convert.ToInt32(array[i].Substring(0, 4), 16);
-						text = string.Concat(new object[]
-						{
-							text,
-							value,
-							array[i].Substring(4)
-						});
+						char value = (char)Convert.ToInt32(parts[i].Substring(0, 4), 16);
+						result = result + value + parts[i].Substring(4);
 						continue;
 					}
 					catch
 					{
-						text += "\\u" + array[i];
+						result += "\\u" + parts[i];
 						continue;
 					}
 				}
-				text += "\\u" + array[i];
+				result += "\\u" + parts[i];
 			}
-			return text.Replace("\\n", " - ");
+			return result.Replace("\\n", " - ");
 		}
 
 		public static string RemoveAllButNumbers(string str)
@@ -165,29 +160,29 @@ namespace Parser
 		/// </summary>
 		public static string SecondsToString(int seconds)
 		{
-			string text = "";
+			string hours = "";
 			if (seconds / 3600 > 0)
 			{
-				text = (seconds / 3600).ToString();
+				hours = (seconds / 3600).ToString();
 				seconds %= 3600;
 			}
-			string text2 = (seconds / 60).ToString();
+			string minutes = (seconds / 60).ToString();
 			seconds %= 60;
-			string text3 = "";
-			if (text != "")
+			string result = "";
+			if (hours != "")
 			{
-				text3 = text + ":";
+				result = hours + ":";
 			}
-			if (text2.Length == 1 && text != "")
+			if (minutes.Length == 1 && hours != "")
 			{
-				text3 += "0";
+				result += "0";
 			}
-			text3 = text3 + text2 + ":";
+			result = result + minutes + ":";
 			if (seconds < 10)
 			{
-				text3 += "0";
+				result += "0";
 			}
-			return text3 + seconds.ToString();
+			return result + seconds.ToString();
 		}
 
 		public static bool IsNewerVersion(string oldVersion, string newerVersion)
