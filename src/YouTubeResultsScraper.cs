@@ -16,44 +16,44 @@ static class YouTubeResultsScraper
 		Match match = Regex.Match(html, "(?<allData><ol\\s+id=\"item-section-\\d+\"\\s+class=\"item-section\">(.|\n)*)</html>");
 		if (match.Success)
 		{
-			string value = match.Groups["allData"].Value;
+			string allData = match.Groups["allData"].Value;
 			// Only the text up to the matching closing ol tag is split into li items; if no
 			// balanced close is found the index is 0 and the substring is empty, giving an empty
 			// list.
-			return ParseItems(SplitListItems(value.Substring(0, FindClosingTagIndex(value, 0, "ol"))));
+			return ParseItems(SplitListItems(allData.Substring(0, FindClosingTagIndex(allData, 0, "ol"))));
 		}
 		return ParseVideoRenderers(html);
 	}
 
 	private static List<PlaylistVideo> ParseVideoRenderers(string html)
 	{
-		List<PlaylistVideo> list = new List<PlaylistVideo>();
-		string[] array = html.Split(new string[]
+		List<PlaylistVideo> videos = new List<PlaylistVideo>();
+		string[] renderers = html.Split(new string[]
 		{
 			"\"videoRenderer\""
 		}, StringSplitOptions.RemoveEmptyEntries);
 		// A single piece means no raw "videoRenderer" key was found, so the results are taken from
 		// the escaped string passed to JSON.parse and unescaped first.
-		if (array.Length == 1)
+		if (renderers.Length == 1)
 		{
-			array = Regex.Unescape(Regex.Match(html, "JSON\\.parse\\((?<relevant>\".*[^\\\\]\")").Groups["relevant"].ToString()).Split(new string[]
+			renderers = Regex.Unescape(Regex.Match(html, "JSON\\.parse\\((?<relevant>\".*[^\\\\]\")").Groups["relevant"].ToString()).Split(new string[]
 			{
 				"\"videoRenderer\""
 			}, StringSplitOptions.RemoveEmptyEntries);
 		}
 		// Index 0 is the text before the first renderer key, so it is skipped.
-		for (int i = 1; i < array.Length; i++)
+		for (int i = 1; i < renderers.Length; i++)
 		{
-			Match match = Regex.Match(array[i], "\"videoId\"\\s*:\\s*\"(?<id>[^\"]+)\"");
+			Match match = Regex.Match(renderers[i], "\"videoId\"\\s*:\\s*\"(?<id>[^\"]+)\"");
 			if (match.Success)
 			{
 				string url = "https://www.youtube.com/watch?v=" + match.Groups["id"].Value;
-				string image = ExtractThumbnail(array[i]);
-				PlaylistVideo item = new PlaylistVideo(ExtractTitle(array[i]), url, "", image, "");
-				list.Add(item);
+				string image = ExtractThumbnail(renderers[i]);
+				PlaylistVideo item = new PlaylistVideo(ExtractTitle(renderers[i]), url, "", image, "");
+				videos.Add(item);
 			}
 		}
-		return list;
+		return videos;
 	}
 
 	/// <summary>
@@ -62,37 +62,37 @@ static class YouTubeResultsScraper
 	/// </summary>
 	private static string ExtractTitle(string renderer)
 	{
-		int num = renderer.IndexOf("\"title\"");
-		if (num == -1)
+		int titleIndex = renderer.IndexOf("\"title\"");
+		if (titleIndex == -1)
 		{
 			return "";
 		}
-		int num2 = renderer.IndexOf("\"publishedTimeText\"", num);
-		if (num2 != -1)
+		int publishedIndex = renderer.IndexOf("\"publishedTimeText\"", titleIndex);
+		if (publishedIndex != -1)
 		{
-			renderer = renderer.Substring(0, num2);
+			renderer = renderer.Substring(0, publishedIndex);
 		}
-		int num3 = renderer.IndexOf("\"simpleText\":\"", num) + 14;
+		int textStart = renderer.IndexOf("\"simpleText\":\"", titleIndex) + 14;
 		// IndexOf returned -1, and -1 plus 14 is 13, so no simpleText was found; fall back to the
 		// "text" field.
-		if (num3 == 13)
+		if (textStart == 13)
 		{
-			num3 = renderer.IndexOf("\"text\":\"", num) + 8;
+			textStart = renderer.IndexOf("\"text\":\"", titleIndex) + 8;
 		}
 		// -1 plus 8 is 7: there is no "text" field either, so no title.
-		if (num3 == 7)
+		if (textStart == 7)
 		{
 			return "";
 		}
-		int num4 = num3;
+		int textEnd = textStart;
 		// The closing quote is the first quote not preceded by a backslash; the match index points
 		// at the preceding character, hence the +1.
-		Match match = Regex.Match(renderer.Substring(num3), "[^\\\\]\"");
+		Match match = Regex.Match(renderer.Substring(textStart), "[^\\\\]\"");
 		if (match.Success)
 		{
-			num4 = match.Index + num3 + 1;
+			textEnd = match.Index + textStart + 1;
 		}
-		return Regex.Unescape(renderer.Substring(num3, num4 - num3));
+		return Regex.Unescape(renderer.Substring(textStart, textEnd - textStart));
 	}
 
 	/// <summary>
@@ -100,22 +100,22 @@ static class YouTubeResultsScraper
 	/// </summary>
 	private static string ExtractThumbnail(string renderer)
 	{
-		string[] array = renderer.Split(new string[]
+		string[] parts = renderer.Split(new string[]
 		{
 			"\"thumbnails\""
 		}, StringSplitOptions.None);
-		if (array.Length > 1)
+		if (parts.Length > 1)
 		{
-			Match match = Regex.Match(array[1], "\"url\"\\s*:\\s*\"(?<image>[^\"]*\\.ytimg\\.com[^\"]*)\"");
+			Match match = Regex.Match(parts[1], "\"url\"\\s*:\\s*\"(?<image>[^\"]*\\.ytimg\\.com[^\"]*)\"");
 			if (match.Success)
 			{
-				string text = Utils.ParseJsonString(match.Groups["image"].Value);
+				string image = Utils.ParseJsonString(match.Groups["image"].Value);
 				// Protocol-relative URLs are given an https scheme.
-				if (text.StartsWith("//"))
+				if (image.StartsWith("//"))
 				{
-					text = "https:" + text;
+					image = "https:" + image;
 				}
-				return text;
+				return image;
 			}
 			return "";
 		}
@@ -124,16 +124,16 @@ static class YouTubeResultsScraper
 
 	private static List<PlaylistVideo> ParseItems(List<string> items)
 	{
-		List<PlaylistVideo> list = new List<PlaylistVideo>();
-		foreach (string text in items)
+		List<PlaylistVideo> videos = new List<PlaylistVideo>();
+		foreach (string item in items)
 		{
-			PlaylistVideo playlistVideo = ParseItem(text);
+			PlaylistVideo playlistVideo = ParseItem(item);
 			if (playlistVideo != null)
 			{
-				list.Add(playlistVideo);
+				videos.Add(playlistVideo);
 			}
 		}
-		return list;
+		return videos;
 	}
 
 	private static PlaylistVideo ParseItem(string item)
@@ -143,36 +143,36 @@ static class YouTubeResultsScraper
 		{
 			// Only the video id is kept; any extra query parameters after an ampersand are
 			// dropped.
-			string text = HttpUtility.HtmlDecode(match.Groups["id"].Value).Split(new char[]
+			string videoId = HttpUtility.HtmlDecode(match.Groups["id"].Value).Split(new char[]
 			{
 				'&'
 			})[0];
-			return new PlaylistVideo(HttpUtility.HtmlDecode(match.Groups["name"].Value), "https://www.youtube.com/watch?v=" + text, ExtractLength(item), ExtractImage(item, text), ExtractUploader(item));
+			return new PlaylistVideo(HttpUtility.HtmlDecode(match.Groups["name"].Value), "https://www.youtube.com/watch?v=" + videoId, ExtractLength(item), ExtractImage(item, videoId), ExtractUploader(item));
 		}
 		return null;
 	}
 
 	private static string ExtractUploader(string item)
 	{
-		string[] array = item.Split(new string[]
+		string[] parts = item.Split(new string[]
 		{
 			"<a href=\"/user/"
 		}, StringSplitOptions.None);
-		if (array.Length > 1)
+		if (parts.Length > 1)
 		{
-			array = array[1].Split(new string[]
+			parts = parts[1].Split(new string[]
 			{
 				"</"
 			}, StringSplitOptions.None);
-			if (array.Length > 1)
+			if (parts.Length > 1)
 			{
-				array = array[0].Split(new string[]
+				parts = parts[0].Split(new string[]
 				{
 					">"
 				}, StringSplitOptions.None);
-				if (array.Length > 1)
+				if (parts.Length > 1)
 				{
-					return array[1];
+					return parts[1];
 				}
 			}
 		}
@@ -182,20 +182,20 @@ static class YouTubeResultsScraper
 	private static string ExtractImage(string item, string videoId)
 	{
 		Match match = Regex.Match(item, "<img[^>]*src=\"(https?:)?//(?<image>[^\"]*)\"");
-		string text = null;
+		string image = null;
 		if (match.Success)
 		{
-			text = "https://" + HttpUtility.HtmlDecode(match.Groups["image"].Value);
+			image = "https://" + HttpUtility.HtmlDecode(match.Groups["image"].Value);
 		}
 		else
 		{
-			string[] array = item.Split(new string[]
+			string[] parts = item.Split(new string[]
 			{
 				"data-thumb=\"//"
 			}, StringSplitOptions.None);
-			if (array.Length > 1)
+			if (parts.Length > 1)
 			{
-				text = "https://" + array[1].Split(new char[]
+				image = "https://" + parts[1].Split(new char[]
 				{
 					'"'
 				})[0];
@@ -203,11 +203,11 @@ static class YouTubeResultsScraper
 		}
 		// A missing image or a placeholder "pixel" image is replaced by the thumbnail URL built
 		// from the video id.
-		if (text == null || text.Contains("pixel"))
+		if (image == null || image.Contains("pixel"))
 		{
-			text = "https://img.youtube.com/vi/" + videoId + "/1.jpg";
+			image = "https://img.youtube.com/vi/" + videoId + "/1.jpg";
 		}
-		return text;
+		return image;
 	}
 
 	private static string ExtractLength(string item)
@@ -229,18 +229,18 @@ static class YouTubeResultsScraper
 
 	private static List<string> SplitListItems(string html)
 	{
-		List<string> list = new List<string>();
-		int num = 0;
-		int num2 = FindClosingTagIndex(html, 0, "li");
+		List<string> items = new List<string>();
+		int start = 0;
+		int end = FindClosingTagIndex(html, 0, "li");
 		// FindClosingTagIndex returns 0 when no balanced li is left, which ends the loop.
-		while (num2 != 0)
+		while (end != 0)
 		{
-			list.Add(html.Substring(num, num2 - num));
+			items.Add(html.Substring(start, end - start));
 			// Skips the four characters of "</li" so the next search starts past this item.
-			num = num2 + 4;
-			num2 = FindClosingTagIndex(html, num, "li");
+			start = end + 4;
+			end = FindClosingTagIndex(html, start, "li");
 		}
-		return list;
+		return items;
 	}
 
 	/// <summary>
@@ -250,27 +250,27 @@ static class YouTubeResultsScraper
 	/// </summary>
 	private static int FindClosingTagIndex(string html, int start, string tag)
 	{
-		bool flag = false;
-		int num = 0;
+		bool opened = false;
+		int depth = 0;
 		int i;
 		// Stopping four characters short keeps the four-character Substring inside the string.
 		for (i = start; i < html.Length - 4; i++)
 		{
 			if (html.Substring(i, 3) == "<" + tag)
 			{
-				num++;
-				flag = true;
+				depth++;
+				opened = true;
 			}
 			else if (html.Substring(i, 4) == "</" + tag)
 			{
-				num--;
+				depth--;
 			}
-			if (num == 0 && flag)
+			if (depth == 0 && opened)
 			{
 				break;
 			}
 		}
-		if (num != 0 || !flag)
+		if (depth != 0 || !opened)
 		{
 			return 0;
 		}
