@@ -21,7 +21,7 @@ namespace Parser.Tasks
 
         public static string extraData = "";
 
-        public static int yes = 0;
+        public static int ProgressUpdates = 0;
         public static int ProgressSkips = 0;
 
         private object rateLimitObject = new object();
@@ -525,7 +525,7 @@ namespace Parser.Tasks
                 }
                 else if (DownloadLink.Url[0].StartsWith("-r \"rtmp://"))
                 {
-                    DownloadVideFromRTMP();
+                    DownloadVideoFromRTMP();
                 }
                 else
                 {
@@ -608,7 +608,7 @@ namespace Parser.Tasks
 
                     m_PrevPercantage = 0;
 
-                    FireConversionStaetedEvent();
+                    FireConversionStartedEvent();
 
                     if (!m_TasksManager.AddTaskToConvertingQueueIfNeeded(this))
                     {
@@ -663,7 +663,7 @@ namespace Parser.Tasks
             return m_Files.Count > 1 || m_ConversionNeeded;
         }
 
-        private void DownloadVideFromRTMP()
+        private void DownloadVideoFromRTMP()
         {
             this.rtmpProcess = new Process
                 {
@@ -712,12 +712,12 @@ namespace Parser.Tasks
             {
                 if (m_Files[0].FileSize == 0)
                 {
-                    Match Length = Regex.Match(e.Data, @"INFO:\s*filesize\s*(?<size>[0-9\.]*)");
-                    double lengthD;
+                    Match fileSizeMatch = Regex.Match(e.Data, @"INFO:\s*filesize\s*(?<size>[0-9\.]*)");
+                    double fileSize;
 
-                    if (Length.Success && double.TryParse(Length.Groups["size"].Value, out lengthD))
+                    if (fileSizeMatch.Success && double.TryParse(fileSizeMatch.Groups["size"].Value, out fileSize))
                     {
-                        m_Files[0].FileSize = (long)lengthD;
+                        m_Files[0].FileSize = (long)fileSize;
                     }
                 }
 
@@ -932,7 +932,7 @@ namespace Parser.Tasks
 
                 try
                 {
-                    while (true && !m_Paused)
+                    while (!m_Paused)
                     {
                         if (read >= maxBytesPerSecond)
                         {
@@ -1105,10 +1105,10 @@ namespace Parser.Tasks
         {
             if (m_Files[0].m3u8Links.Count > 0)
             {
-                TimeSpan timeSEnse = DateTime.Now.Subtract(lastImageFromTimedLink);
-                if (timeSEnse.TotalMilliseconds < 8500)
+                TimeSpan timeSince = DateTime.Now.Subtract(lastImageFromTimedLink);
+                if (timeSince.TotalMilliseconds < 8500)
                 {
-                    Thread.Sleep(8500 - (int)timeSEnse.TotalMilliseconds);
+                    Thread.Sleep(8500 - (int)timeSince.TotalMilliseconds);
                 }
             }
 
@@ -1492,11 +1492,11 @@ namespace Parser.Tasks
             return true;
         }
 
-        private List<DownloadFile> GetFilesByMaterialType(List<DownloadFile> m_Files, bool isVideoFiles)
+        private List<DownloadFile> GetFilesByMaterialType(List<DownloadFile> files, bool isVideoFiles)
         {
             var res = new List<DownloadFile>();
 
-            foreach (var file in m_Files)
+            foreach (var file in files)
             {
                 if (file.IsVideo == isVideoFiles)
                 {
@@ -1516,7 +1516,7 @@ namespace Parser.Tasks
 
             vidLength = VidParseResult.Length;
 
-            if (System.IO.File.Exists("ffmpeg.exe"))
+            if (File.Exists("ffmpeg.exe"))
             {
                 m_PrevPercantage = 0;
 
@@ -1547,7 +1547,7 @@ namespace Parser.Tasks
                 {
                     try
                     {
-                        convertProcess.PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal;
+                        convertProcess.PriorityClass = ProcessPriorityClass.BelowNormal;
                     }
                     catch { }
 
@@ -1837,7 +1837,7 @@ namespace Parser.Tasks
 
             if (ffmpegMsg != null && (ffmpegMsg.StartsWith("size=") || ffmpegMsg.StartsWith("frame=")))
             {
-                double nowTime = Off(ffmpegMsg.Split(new string[] { "time=" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(' ')[0]);
+                double nowTime = TimeToSeconds(ffmpegMsg.Split(new string[] { "time=" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(' ')[0]);
                 if (vidLength > 0)
                 {
                     return 100 * (nowTime / vidLength);
@@ -1851,7 +1851,7 @@ namespace Parser.Tasks
             return -1;
         }
 
-        private double Off(string time)
+        private double TimeToSeconds(string time)
         {
             Match TimeMatch = Regex.Match(time, @"(?<hours>\d\d):(?<mins>\d\d):(?<seconds>\d\d)\.(\d\d)");
             if (TimeMatch.Success)
@@ -1929,7 +1929,7 @@ namespace Parser.Tasks
                 if (((m_PrevPercantage + 0.5) < per) | IsForceFireEvent)
                 {
                     OnProgressChanged(new ProgressChangedEventArgs(ProgressState.Downloading, per, Utils.SpeedtoString(speed), fileSize));
-                    yes++;
+                    ProgressUpdates++;
                     m_PrevPercantage = per;
                 }
                 else

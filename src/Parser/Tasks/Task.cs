@@ -195,7 +195,7 @@ namespace Parser.Tasks
             Resumed?.Invoke(this, EventArgs.Empty);
         }
 
-        protected void FireConversionStaetedEvent()
+        protected void FireConversionStartedEvent()
         {
             ConversionStarted?.Invoke(this, EventArgs.Empty);
         }
