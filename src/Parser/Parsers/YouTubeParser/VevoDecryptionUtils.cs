@@ -58,9 +58,9 @@ namespace Parser.Parsers.YouTubeParser
                         }
                     }
 
-                    var newMethodToDeobfuscateRegEx = @"[^a-zA-Z0-9](?<funcName>[_a-zA-Z0-9\$]+)=function\((?<param>[a-zA-Z])\){(?<functionBody>[^\}]*return \k<param>\.join\((?<emptySpasElias>[^\)]*)\))}";
+                    var newMethodToDeobfuscateRegEx = @"[^a-zA-Z0-9](?<funcName>[_a-zA-Z0-9\$]+)=function\((?<param>[a-zA-Z])\){(?<functionBody>[^\}]*return \k<param>\.join\((?<emptyStringAlias>[^\)]*)\))}";
 
-                    string spaceSubstitue = "";
+                    string emptyStringAlias = "";
                     //Search for Characteristic new method
                     if (functionName == "")
                     {
@@ -69,7 +69,7 @@ namespace Parser.Parsers.YouTubeParser
                             if (!m.Groups["functionBody"].Value.Contains("push") && Regex.Match(m.Groups["functionBody"].Value, @".*\d.*").Success)
                             {
                                 functionName = m.Groups["funcName"].Value;
-                                spaceSubstitue = m.Groups["emptySpasElias"].Value;
+                                emptyStringAlias = m.Groups["emptyStringAlias"].Value;
                                 break;
                             }
                         }
@@ -94,9 +94,9 @@ namespace Parser.Parsers.YouTubeParser
                     }
                     if (decryptFunctionSet != null)
                     {
-                        if (spaceSubstitue != "")
+                        if (emptyStringAlias != "")
                         {
-                            decryptFunctionSet = decryptFunctionSet.Replace(spaceSubstitue, "\"\"");
+                            decryptFunctionSet = decryptFunctionSet.Replace(emptyStringAlias, "\"\"");
                         }
                         var result = decryptFunctionSet.Split(new char[] { ';' });
                         for (int i = 0; i < result.Length; i++)
@@ -121,22 +121,22 @@ namespace Parser.Parsers.YouTubeParser
                     continue;
                 }
                 var parts = instructions[i].Split(new char[] { '=' });
-                String area2 = parts[parts.Length - 1];
-                var parts2 = area2.Split(new char[] { '(' });
-                if (parts2.Length <= 1)
+                String call = parts[parts.Length - 1];
+                var callParts = call.Split(new char[] { '(' });
+                if (callParts.Length <= 1)
                 {
                     continue;
                 }
-                String area3 = parts2[0];
+                String callee = callParts[0];
                 String funcName = "";
-                Match match = Regex.Match(area3, @"\[(?<funcName>""[^""]*"")\]");
+                Match match = Regex.Match(callee, @"\[(?<funcName>""[^""]*"")\]");
                 if (match.Success)
                 {
                     funcName = match.Groups["funcName"].Value;
                 }
                 else
                 {
-                    funcName = area3.Split(new char[] { '.' }).Last<string>();
+                    funcName = callee.Split(new char[] { '.' }).Last<string>();
                 }
                 String[] funcSet = js.Split(new string[] { funcName + ":function" }, StringSplitOptions.RemoveEmptyEntries);
                 if (funcSet.Length <= 1)
@@ -156,7 +156,7 @@ namespace Parser.Parsers.YouTubeParser
                     }
                 }
                 String best = findBestFunction(functionLines);
-                instructions[i] = combineDecFunc(best, parts2[1], instructions[i]);
+                instructions[i] = combineDecFunc(best, callParts[1], instructions[i]);
             }
         }
 
@@ -216,7 +216,7 @@ namespace Parser.Parsers.YouTubeParser
                 ExtractJsArray(decryptjs, out decryptContainerName, out decryptKeys);
                 if (decryptKeys.Count == 0)
                 {
-                    ExtractJsArray2(decryptjs, out decryptContainerName, out decryptKeys);
+                    ExtractJsSplitArray(decryptjs, out decryptContainerName, out decryptKeys);
                 }
                 for (int i = 0; i < decryptKeys.Count; i++)
                 {
@@ -239,7 +239,7 @@ namespace Parser.Parsers.YouTubeParser
         /// <param name="content">Content to process</param>
         /// <param name="variableName">Out variable containing variable name of the extracted array</param>
         /// <param name="arrayValues">Values of the array</param>
-        public static void ExtractJsArray2(string content, out string variableName, out List<string> arrayValues)
+        public static void ExtractJsSplitArray(string content, out string variableName, out List<string> arrayValues)
         {
             variableName = string.Empty;
             arrayValues = new List<string>();
@@ -412,10 +412,10 @@ namespace Parser.Parsers.YouTubeParser
                 }
                 else
                 {
-                    int aInex = Int32.Parse(instruction.Split(new char[] { ',' })[1].Split(new char[] { ')' })[0]);
+                    int aIndex = Int32.Parse(instruction.Split(new char[] { ',' })[1].Split(new char[] { ')' })[0]);
                     char tmp = sig[0];
-                    sig[0] = sig[aInex % sig.Length];
-                    sig[aInex % sig.Length] = tmp;
+                    sig[0] = sig[aIndex % sig.Length];
+                    sig[aIndex % sig.Length] = tmp;
                 }
             }
 
