@@ -16,7 +16,7 @@ namespace Parser
 
 		public void StartExportingAsync()
 		{
-			Thread thread = new Thread(new ThreadStart(this.ExportToItunes));
+			Thread thread = new Thread(this.ExportToItunes);
 			thread.Start();
 		}
 

@@ -59,7 +59,7 @@ namespace Parser
 			// parsers come first, and the YouTube search parser and the default parser come last
 			// as catch-alls.
 			this.parsers = new List<ParserBase>();
-			this.parsers.Add(youtubePlaylistParser as ParserBase);
+			this.parsers.Add(youtubePlaylistParser);
 			this.parsers.Add(new YouTubeLinkParser(youtubeAuthenticator, this.youTubeParser));
 			this.parsers.Add(this.youTubeParser);
 			this.parsers.Add(new YouTubeShare(youtubeAuthenticator, this.youTubeParser));
@@ -210,10 +210,10 @@ namespace Parser
 				parserForUrl = this.GetParserForUrl(url, true);
 				if ((parserForUrl == null || parserForUrl is DefaultParser) && !returnOnlyPlaylistParser)
 				{
-					ParserBase parserForUrl2 = this.GetParserForUrl(url, false);
-					if (parserForUrl2 != null)
+					ParserBase itemParser = this.GetParserForUrl(url, false);
+					if (itemParser != null)
 					{
-						parserForUrl = parserForUrl2;
+						parserForUrl = itemParser;
 					}
 				}
 			}

@@ -77,9 +77,9 @@ namespace Parser.Parsers.YouTubeParser
         {
             if (CheckCaptcha(parseConfig, Authenticator))
             {
-                ParseConfig parseConfig2 = parseConfig.Clone();
-                parseConfig2.Depth -= 1;
-                return ParseUrl(parseConfig2);
+                ParseConfig retryConfig = parseConfig.Clone();
+                retryConfig.Depth -= 1;
+                return ParseUrl(retryConfig);
             }
             string page = parseConfig.PageContent;
             // The player response is a JSON object, or a JSON string holding it whose escapes are

@@ -19,9 +19,9 @@ namespace Parser.Parsers.YouTubeParser
         {
             if (YouTubeParser.CheckCaptcha(parseConfig, Authenticator))
             {
-                ParseConfig parseConfig2 = parseConfig.Clone();
-                parseConfig2.Depth -= 1;
-                return ParseUrl(parseConfig2);
+                ParseConfig retryConfig = parseConfig.Clone();
+                retryConfig.Depth -= 1;
+                return ParseUrl(retryConfig);
             }
             // Title and picture are read the generic way (no link is listed); the videos sit in
             // videoRenderer blocks (playlistVideoRenderer in a playlist), read like search results.

@@ -16,9 +16,9 @@ namespace Parser.Parsers.YouTubeSearch
             List<PlaylistVideo> videos;
             if (YouTubeParser.YouTubeParser.CheckCaptcha(parseConfig, Authenticator))
             {
-                ParseConfig parseConfig2 = parseConfig.Clone();
-                parseConfig2.Depth -= 1;
-                return ParseUrl(parseConfig2);
+                ParseConfig retryConfig = parseConfig.Clone();
+                retryConfig.Depth -= 1;
+                return ParseUrl(retryConfig);
             }
             videos = YouTubeResultsScraper.ParseVideos(parseConfig.PageContent);
             if (videos.Count > 0)

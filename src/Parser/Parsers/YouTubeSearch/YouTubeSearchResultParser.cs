@@ -27,9 +27,9 @@ namespace Parser.Parsers.YouTubeSearch
         {
             if (YouTubeParser.YouTubeParser.CheckCaptcha(parseConfig, Authenticator))
             {
-                ParseConfig parseConfig2 = parseConfig.Clone();
-                parseConfig2.Depth -= 1;
-                return ParseUrl(parseConfig2);
+                ParseConfig retryConfig = parseConfig.Clone();
+                retryConfig.Depth -= 1;
+                return ParseUrl(retryConfig);
             }
 
             int startArtistIndex = parseConfig.PageContent.IndexOf("artistWatchCardRenderer");

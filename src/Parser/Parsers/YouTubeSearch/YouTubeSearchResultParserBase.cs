@@ -47,7 +47,7 @@ namespace Parser.Parsers.YouTubeSearch
 
         public override ParseResult ParseUrl(ParseConfig parseConfig)
         {
-            if (IsSerachUrl(parseConfig.Url))
+            if (IsSearchUrl(parseConfig.Url))
             {
                 // get search query from search url and convert to full youtube search query
                 string search_query = FindStringBetween(parseConfig.Url, "search_query=", "&");
@@ -68,10 +68,10 @@ namespace Parser.Parsers.YouTubeSearch
 
         public override bool IsUrlSupported(string Url)
         {
-            return base.IsUrlSupported(Url) && IsSerachUrl(Url);
+            return base.IsUrlSupported(Url) && IsSearchUrl(Url);
         }
 
-        bool IsSerachUrl(string Url)
+        bool IsSearchUrl(string Url)
         {
             return Url.Contains("youtube.com/") && Url.Contains("results?");
         }
