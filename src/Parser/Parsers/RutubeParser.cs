@@ -60,11 +60,11 @@ namespace Parser.Parsers
             // its id used instead.
             if (parseConfig.Url.ToLower().Contains("rutube.ru/play/embed/"))
             {
-                Match urlh = Regex.Match(parseConfig.PageContent, @"<link\s+rel=""canonical""\s+href=""(?<link>https?://rutube.ru/video/[^""]+)""\s*/>");
-                if (urlh.Success)
+                Match canonical = Regex.Match(parseConfig.PageContent, @"<link\s+rel=""canonical""\s+href=""(?<link>https?://rutube.ru/video/[^""]+)""\s*/>");
+                if (canonical.Success)
                 {
-                    parseConfig.PageContent = RetrieveURL(urlh.Groups["link"].Value);
-                    id = ExtractIdFromUrl(urlh.Groups["link"].Value);
+                    parseConfig.PageContent = RetrieveURL(canonical.Groups["link"].Value);
+                    id = ExtractIdFromUrl(canonical.Groups["link"].Value);
                 } else
                     return EmptyParseResult();
             }
@@ -73,13 +73,13 @@ namespace Parser.Parsers
 
             // The play-options API returns JSON holding the master m3u8 URL; if the field is
             // missing, master_url is empty.
-            Match mx = Regex.Match(RetrieveURL("http://rutube.ru/api/play/options/" + id + "/?format=json"), "\\\"m3u8\\\"\\s*:\\s*\\\"(?<url>[^\\\"]*)\\\"");
-            string master_url = mx.Groups["url"].Value;
+            Match options = Regex.Match(RetrieveURL("http://rutube.ru/api/play/options/" + id + "/?format=json"), "\\\"m3u8\\\"\\s*:\\s*\\\"(?<url>[^\\\"]*)\\\"");
+            string master_url = options.Groups["url"].Value;
             // Each variant line in the master playlist carries its size as "=WIDTHxHEIGHT_"; the
             // height becomes the quality.
-            MatchCollection mm = Regex.Matches(RetrieveURL(master_url), @"(?<link>http[^""]*=(?<width>\d+)x(?<height>\d+)_[^(\n|\r|\r\n)]*)(\n|\r|\r\n)");
+            MatchCollection variants = Regex.Matches(RetrieveURL(master_url), @"(?<link>http[^""]*=(?<width>\d+)x(?<height>\d+)_[^(\n|\r|\r\n)]*)(\n|\r|\r\n)");
             List<VideoLink> links = new List<VideoLink>();
-            foreach (Match m in mm)
+            foreach (Match m in variants)
             {
                 string playlist_url = m.Groups["link"].Value;
 
@@ -91,16 +91,16 @@ namespace Parser.Parsers
 
                 // A segment must sit on a line of its own ending in ".ts"; the newline before the
                 // first one is required.
-                MatchCollection mm2 = Regex.Matches(variant_m3u8, @"(\n|\r|\r\n)(?<link>[^\s]*\.ts)(\n|\r|\r\n)");
+                MatchCollection segments = Regex.Matches(variant_m3u8, @"(\n|\r|\r\n)(?<link>[^\s]*\.ts)(\n|\r|\r\n)");
                 List<string> urls = new List<string>();
 
-                foreach (Match m2 in mm2)
+                foreach (Match m2 in segments)
                 {
                     urls.Add(url_prefix + m2.Groups["link"].Value);
                 }
                 
-                VideoLink nvid = new VideoLink(urls, new FormatInfo("mp4", int.Parse(m.Groups["height"].Value), 128, false, false));
-                links.Add(nvid);
+                VideoLink link = new VideoLink(urls, new FormatInfo("mp4", int.Parse(m.Groups["height"].Value), 128, false, false));
+                links.Add(link);
                 // In Online mode only the first variant is kept.
                 if (Online)
                     break;

@@ -37,12 +37,12 @@ namespace Parser.Parsers
             {
                 // The token must be followed by a non-alphanumeric character, so a token at the
                 // very end of a script is not matched.
-                Match mm = Regex.Match(RetrieveURL(javascriptFile.Groups["url"].Value), @"client_id=(?<token>[a-zA-Z0-9]+)[^a-zA-Z0-9]");
-                if (mm.Success)
+                Match clientIdMatch = Regex.Match(RetrieveURL(javascriptFile.Groups["url"].Value), @"client_id=(?<token>[a-zA-Z0-9]+)[^a-zA-Z0-9]");
+                if (clientIdMatch.Success)
                 {
                     // The token is cached on the instance and shared with SoundCloudPlaylistParser
                     // through GetClientId.
-                    ClientIdToken = mm.Groups["token"].Value;
+                    ClientIdToken = clientIdMatch.Groups["token"].Value;
                     return true;
                 }
             }
@@ -120,29 +120,29 @@ namespace Parser.Parsers
 
             string pageContent = parseConfig.PageContent;
 
-            int title_temp = pageContent.IndexOf("\"title\":\"");
+            int titleStart = pageContent.IndexOf("\"title\":\"");
             string realTitle = "SoundCloud";
-            if (title_temp != -1)
+            if (titleStart != -1)
             {
                 int k;
                 // Scans for the first quote not preceded by a backslash, skipping escaped quotes;
                 // 9 is the length of "title":".
-                for (k = title_temp + 9; k < pageContent.Length; k++)
+                for (k = titleStart + 9; k < pageContent.Length; k++)
                     if (pageContent[k] == '\"' && pageContent[k - 1] != '\\')
                         break;
 
                 // With no closing quote found, the default title "SoundCloud" is kept.
                 if (k < pageContent.Length)
                 {
-                    realTitle = pageContent.Substring(title_temp + 9, k - title_temp - 9);
+                    realTitle = pageContent.Substring(titleStart + 9, k - titleStart - 9);
                     realTitle = realTitle.Replace("\\\"", "\"");
                 }
             }
 
-            int html_duration = 0;
-            int.TryParse(FindStringBetween(pageContent, @"""duration"":", ","), out html_duration);
+            int duration = 0;
+            int.TryParse(FindStringBetween(pageContent, @"""duration"":", ","), out duration);
             // The API gives milliseconds; 215000 becomes 215 seconds.
-            html_duration /= 1000;
+            duration /= 1000;
 
             Match m = Regex.Match(pageContent, @"""id""\s*:\s*(?<id>\d+)\,");
 
@@ -151,21 +151,19 @@ namespace Parser.Parsers
             {
                 // Transcodings are read from the original track page, decoded from the resolve
                 // URL's url parameter.
-                Match M4 = Regex.Match(RetrieveURL(HttpUtility.UrlDecode(FindStringBetween(parseConfig.Url, "url=", "&"))), "\"transcodings\":(?<links>\\[[^\\]]*\\])");
-                if (M4.Success)
+                Match transcodings = Regex.Match(RetrieveURL(HttpUtility.UrlDecode(FindStringBetween(parseConfig.Url, "url=", "&"))), "\"transcodings\":(?<links>\\[[^\\]]*\\])");
+                if (transcodings.Success)
                 {
-                    JArray jsonArray = JsonConvert.DeserializeObject(M4.Groups["links"].Value) as JArray;
-                    foreach (JToken jArrayContent in jsonArray)
+                    JArray jsonArray = JsonConvert.DeserializeObject(transcodings.Groups["links"].Value) as JArray;
+                    foreach (JObject transcoding in jsonArray)
                     {
-                        JObject transcoding = (JObject)jArrayContent;
-
                         string transcodingUrl =transcoding["url"].ToString();
                         try
                         {
                             // Each transcoding URL must be resolved again with the client_id; any
                             // failure just drops that format.
-                            JObject iii = JsonConvert.DeserializeObject(RetrieveURL(transcodingUrl + "?client_id=" + GetClientId())) as JObject;
-                            string playUrl = iii["url"].ToString();
+                            JObject stream = JsonConvert.DeserializeObject(RetrieveURL(transcodingUrl + "?client_id=" + GetClientId())) as JObject;
+                            string playUrl = stream["url"].ToString();
                             if (playUrl.Contains(".m3u8"))
                             {
                                 string playListData = RetrieveURL(playUrl);
@@ -176,7 +174,7 @@ namespace Parser.Parsers
                                     links.Add(playListM3u8);
                             }
                             else
-                                links.Add(new VideoLink(iii["url"].ToString(), new FormatInfo("mp3", 0, 128, false, false)));
+                                links.Add(new VideoLink(stream["url"].ToString(), new FormatInfo("mp3", 0, 128, false, false)));
                         }
                         catch { }
                     }
@@ -190,7 +188,7 @@ namespace Parser.Parsers
             // Text before the first hyphen is taken as the artist, so "A - B" gives author "A".
             if (realTitle.Contains("-"))
                 author = realTitle.Substring(0, realTitle.IndexOf('-')).Trim();
-            return new VideoParseResult(RetrievePlaylistFromUrl(parseConfig.Url), links, GetSource(), realTitle, html_duration,
+            return new VideoParseResult(RetrievePlaylistFromUrl(parseConfig.Url), links, GetSource(), realTitle, duration,
                 preview, author, AuthenticationNeededReason.NONE, parseConfig.Url);
         }
 

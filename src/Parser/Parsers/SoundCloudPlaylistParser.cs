@@ -96,13 +96,13 @@ namespace Parser.Parsers
             return new PlaylistParserResult(list, title, GetSource(), preview, AuthenticationNeededReason.NONE, parseConfig.Url, true, "", false);
         }
 
-        private List<PlaylistVideo> ExtractUrlFromJSON(string pageContent_1)
+        private List<PlaylistVideo> ExtractUrlFromJSON(string pageContent)
         {
             List<PlaylistVideo> vid = new List<PlaylistVideo>();
-            Match M = Regex.Match(pageContent_1, @"soundcloud:\/\/users:(?<userId>\d+)\""");
-            if (M.Success)
+            Match userMatch = Regex.Match(pageContent, @"soundcloud:\/\/users:(?<userId>\d+)\""");
+            if (userMatch.Success)
             {
-                foreach (JToken jc in ((JToken)JsonConvert.DeserializeObject(RetrieveURL("https://api-v2.soundcloud.com/stream/users/" + M.Groups["userId"].Value + "?client_id=" + SoundCloudParser.GetClientId() + "&limit=10000&offset=0&linked_partitioning=1&app_version=1501758712")))["collection"])
+                foreach (JToken jc in ((JToken)JsonConvert.DeserializeObject(RetrieveURL("https://api-v2.soundcloud.com/stream/users/" + userMatch.Groups["userId"].Value + "?client_id=" + SoundCloudParser.GetClientId() + "&limit=10000&offset=0&linked_partitioning=1&app_version=1501758712")))["collection"])
                 {
                     // Stream entries without a track with a permalink are skipped.
                     if (jc["track"] != null && jc["track"]["permalink_url"] != null)
