@@ -28,11 +28,11 @@ namespace Parser
 		{
 			try
 			{
-				iTunesLib.iTunesApp iTunesApp = new iTunesLib.iTunesAppClass();
-				iTunesLib.IITOperationStatus iITOperationStatus = iTunesApp.LibraryPlaylist.AddFile(this.task.ResultFilePath);
+				iTunesLib.iTunesApp app = new iTunesLib.iTunesAppClass();
+				iTunesLib.IITOperationStatus status = app.LibraryPlaylist.AddFile(this.task.ResultFilePath);
 				// Polls until iTunes finishes importing, since the tracks list is only read
 				// afterwards.
-				while (iITOperationStatus.InProgress)
+				while (status.InProgress)
 				{
 					Thread.Sleep(100);
 				}
@@ -41,10 +41,10 @@ namespace Parser
 				if (this.task is AudioTask)
 				{
 					AudioTask audioTask = this.task as AudioTask;
-					foreach (iTunesLib.IITTrack iITTrack in iITOperationStatus.Tracks)
+					foreach (iTunesLib.IITTrack track in status.Tracks)
 					{
-						iITTrack.Name = audioTask.VidParseResult.GetSongName();
-						iITTrack.Artist = audioTask.VidParseResult.Artist;
+						track.Name = audioTask.VidParseResult.GetSongName();
+						track.Artist = audioTask.VidParseResult.Artist;
 					}
 				}
 			}

@@ -364,8 +364,7 @@ namespace Parser.Parsers.YouTubeParser
         public static String decryptVevo(String signature, String pageContent, ParserBase parser)
         {
             char[] sig = signature.ToCharArray();
-            String[] decryptInstructions;
-            decryptInstructions = getDecryptInstructionsForPage(pageContent, parser);
+            String[] decryptInstructions = getDecryptInstructionsForPage(pageContent, parser);
             if (decryptInstructions == null)
             {
                 return null;

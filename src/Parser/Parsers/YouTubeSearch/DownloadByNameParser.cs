@@ -13,14 +13,13 @@ namespace Parser.Parsers.YouTubeSearch
 
         protected override ParseResult ParserContent(ParseConfig parseConfig)
         {
-            List<PlaylistVideo> videos;
             if (YouTubeParser.YouTubeParser.CheckCaptcha(parseConfig, Authenticator))
             {
                 ParseConfig retryConfig = parseConfig.Clone();
                 retryConfig.Depth -= 1;
                 return ParseUrl(retryConfig);
             }
-            videos = YouTubeResultsScraper.ParseVideos(parseConfig.PageContent);
+            List<PlaylistVideo> videos = YouTubeResultsScraper.ParseVideos(parseConfig.PageContent);
             if (videos.Count > 0)
             {
                 return m_YouTubeParser.ParseUrl(new ParseConfig(videos[0].VideoUrl, parseConfig.Config, null, null, 0, null));
