@@ -747,7 +747,7 @@ namespace Parser.Tasks
 
             int errorCounter = 2;
 
-            #region Ararys init
+            #region Arrays init
 
             int fileVideoCount = 0;
             int fileAudioCount = 0;
@@ -1908,7 +1908,7 @@ namespace Parser.Tasks
                 Stp.Reset();
                 Stp.Start();
 
-                speed = LastSpeed() / 1024.0 / (LastMS() / 1000.0);
+                speed = LastBytes() / 1024.0 / (LastMS() / 1000.0);
 
                 lastBytesDownloaded = bytesDownloaded;
 
@@ -1943,7 +1943,7 @@ namespace Parser.Tasks
         /// Return size of all the last read bytes in the last X milliseconds
         /// </summary>
         /// <returns>size of all read bytes</returns>
-        private long LastSpeed()
+        private long LastBytes()
         {
             long sum = 0;
             foreach (var speedItem in lastSpeedItems)
@@ -1969,11 +1969,11 @@ namespace Parser.Tasks
             return sum;
         }
 
-        // Add bytes avg. count we wasted when downloading in one interval of time.
-        // key bytesWasted , value = time of downloading
-        private void addSpeedItem(long bytesWasted, long elapsedMS)
+        // Adds the bytes read in one interval of time.
+        // key = bytes read, value = time of downloading
+        private void addSpeedItem(long bytesRead, long elapsedMS)
         {
-            lastSpeedItems.Add(new KeyValuePair<long, long>(bytesWasted, elapsedMS));
+            lastSpeedItems.Add(new KeyValuePair<long, long>(bytesRead, elapsedMS));
 
             while (lastSpeedItems.Count > 3)
             {
